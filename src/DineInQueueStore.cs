@@ -362,7 +362,7 @@ namespace SambaPOSExt
                     ? item.RequestedTable
                     : item.AssignedTable;
                 TableMatchResult result = TableMatcher.Resolve(requested, entities, state.Aliases);
-                if (result.Kind == TableMatchKind.Exact)
+                if (result.Kind == TableMatchKind.Matched)
                 {
                     item.AssignedTable = result.Entity;
                     item.GroupKey = TableMatcher.Normalize(result.Entity);

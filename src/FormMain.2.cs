@@ -363,7 +363,7 @@ namespace SambaPOSExt
                             Math.Max(1, Math.Min(20, copies)),
                             index == 1
                                 ? ThermalTemplateKind.Kitchen
-                                : ThermalTemplateKind.Customer));
+                                : ThermalTemplateKind.Receipt));
                     }
                 }
                 return jobs;
@@ -383,7 +383,7 @@ namespace SambaPOSExt
                         Math.Max(1, Math.Min(20, copies)),
                         index == 1
                             ? ThermalTemplateKind.Kitchen
-                            : ThermalTemplateKind.Customer));
+                            : ThermalTemplateKind.Receipt));
                 }
             }
             return jobs;
@@ -446,7 +446,7 @@ namespace SambaPOSExt
             WindowsPrintResult result = WindowsPrintRenderer.Print(model, jobs);
             failure = result.Error;
             retrySafe = result.RetrySafe;
-            if (result.Outcome == WindowsPrintOutcome.Success)
+            if (result.Outcome == WindowsPrintOutcome.Printed)
             {
                 Logger("Dine-in ticket " + ticketId + " printed to Windows Printer queue(s).");
                 return true;
@@ -499,7 +499,7 @@ namespace SambaPOSExt
                     copies,
                     index == 1
                         ? ThermalTemplateKind.Kitchen
-                        : ThermalTemplateKind.Customer));
+                        : ThermalTemplateKind.Receipt));
             }
 
             if (jobs.Count == 0)
