@@ -7,11 +7,6 @@ namespace SambaPOSExt
 {
     public partial class FormMain
     {
-        private JToken QueryProduct(string token, string name) { throw new NotImplementedException(); }
-        private string GraphQlNumber(string value, out bool valid) { throw new NotImplementedException(); }
-        private string BuildOnlineProductPortions(DishClass dish, System.Collections.Generic.HashSet<string> portionOptions, string price) { throw new NotImplementedException(); }
-        private SambaRequestResult PostRequestDetailed(string token, string query, bool writes) { throw new NotImplementedException(); }
-        private JToken PostRequest(string token, string query) { throw new NotImplementedException(); }
         private void timer1_Tick(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void BWCloudDownload_DoWork(object sender, DoWorkEventArgs e) { throw new NotImplementedException(); }
         private void BWCloudDownload_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { throw new NotImplementedException(); }
@@ -30,15 +25,6 @@ namespace SambaPOSExt
         private void toolStripMenuItem4_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void exitToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void buttonExit_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-    }
-
-    internal enum SambaRequestOutcome { Success, StructuredRejected, Unknown, Failed }
-
-    internal sealed class SambaRequestResult
-    {
-        internal SambaRequestOutcome Outcome { get; set; }
-        internal JToken Data { get; set; }
-        internal string ErrorMessage { get; set; }
     }
 
     internal sealed class DineInFailureAlertForm : Form
