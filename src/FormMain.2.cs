@@ -42,12 +42,7 @@ namespace SambaPOSExt
             var graphOrders = new List<string>();
             var compatibilityOrders = new List<string>();
             var syncedOrders = new List<string>();
-            var portionOptions = new HashSet<string>(
-                File.Exists(Path.Combine(Application.StartupPath, "portions.json"))
-                    ? File.ReadAllText(Path.Combine(Application.StartupPath, "portions.json"))
-                        .Split(',').Select(value => value.Trim()).Where(value => value.Length > 0)
-                    : Enumerable.Empty<string>(),
-                StringComparer.OrdinalIgnoreCase);
+            var portionOptions = LoadPortionOptions();
             var canonicalQuantityOptions =
                 RequestLabelFormatter.LoadConfiguredKeywords();
             decimal totalTips = 0;
@@ -84,201 +79,8 @@ namespace SambaPOSExt
                     }
                 }
 
-                foreach (DishClass dish in order.dishes)
-                {
-                    if (dish == null || string.IsNullOrWhiteSpace(dish.name))
-                    {
-                        failure = "dish-name-missing";
-                        return false;
-                    }
-
-                    bool exactMatch;
-                    bool ambiguousMatch;
-                    string resolvedProductName = SyncSafety.ResolveProductName(
-                        sambaProducts,
-                        dish.name,
-                        textBoxMenuName.Text,
-                        out exactMatch,
-                        out ambiguousMatch);
-
-                    if (!exactMatch && !ambiguousMatch)
-                    {
-                        JToken targetedProducts = QueryProduct(token, dish.name);
-                        if (targetedProducts == null)
-                        {
-                            failure = "targeted-product-list-unavailable:" + dish.name;
-                            return false;
-                        }
-                        resolvedProductName = SyncSafety.ResolveProductName(
-                            targetedProducts,
-                            dish.name,
-                            textBoxMenuName.Text,
-                            out exactMatch,
-                            out ambiguousMatch);
-                    }
-                    if (string.IsNullOrWhiteSpace(resolvedProductName) || ambiguousMatch)
-                    {
-                        failure = "menu-match-ambiguous:" + dish.name;
-                        return false;
-                    }
-
-                    if (!string.Equals(
-                        resolvedProductName.Trim(),
-                        (dish.name ?? string.Empty).Trim(),
-                        StringComparison.OrdinalIgnoreCase) &&
-                        string.IsNullOrWhiteSpace(dish.unsync_food_name))
-                    {
-                        dish.unsync_food_name = dish.name;
-                    }
-
-                    bool validPrice;
-                    string price = GraphQlNumber(dish.price, out validPrice);
-                    bool validQty;
-                    string qty = GraphQlNumber(dish.qty, out validQty);
-                    decimal parsedPrice;
-                    decimal parsedQty;
-                    if (!validPrice || !validQty ||
-                        !decimal.TryParse(price, out parsedPrice) ||
-                        !decimal.TryParse(qty, out parsedQty) || parsedQty <= 0)
-                    {
-                        failure = "dish-price-or-quantity-invalid:" + dish.name;
-                        return false;
-                    }
-                    string unitPrice = (parsedPrice / parsedQty).ToString(CultureInfo.InvariantCulture);
-
-                    if (!exactMatch)
-                    {
-                        string creationPortions = BuildOnlineProductPortions(dish, portionOptions, price);
-                        string createProductCommand = commandProduct
-                            .Replace("[NAME]", SyncSafety.EscapeGraphQlString(resolvedProductName))
-                            .Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text))
-                            .Replace("[PORTION]", creationPortions);
-                        SambaRequestResult createResult = PostRequestDetailed(
-                            token,
-                            createProductCommand,
-                            true);
-
-                        if (createResult.Outcome == SambaRequestOutcome.Unknown)
-                        {
-                            failure = "product-result-unknown:" + resolvedProductName;
-                            return false;
-                        }
-                        if (createResult.Outcome != SambaRequestOutcome.Success ||
-                            !SyncSafety.HasId(createResult.Data))
-                        {
-                            string confirmedExistingName;
-                            string existingMenuItemName;
-                            if (createResult.Outcome == SambaRequestOutcome.StructuredRejected &&
-                                SyncSafety.TryConfirmExistingProductFromResolver(
-                                    createResult.ErrorMessage,
-                                    resolvedProductName,
-                                    out confirmedExistingName))
-                            {
-                                resolvedProductName = confirmedExistingName;
-                                Logger("Dine-in: SambaPOS confirmed the exact product already exists even though it was omitted from getProducts; using it without creating a duplicate.");
-                            }
-                            else if (createResult.Outcome == SambaRequestOutcome.StructuredRejected &&
-                                SyncSafety.TryResolveSavedProductMapping(
-                                    sambaProducts,
-                                    dish.name,
-                                    out existingMenuItemName))
-                            {
-                                resolvedProductName = existingMenuItemName;
-                                if (string.IsNullOrWhiteSpace(dish.unsync_food_name))
-                                {
-                                    dish.unsync_food_name = dish.name;
-                                }
-                                Logger("Dine-in original product creation was rejected; using the operator-approved mapping.");
-                            }
-                            else
-                            {
-                                failure = "product-create-rejected:" + resolvedProductName;
-                                return false;
-                            }
-                        }
-                        else
-                        {
-                            SyncSafety.RememberProductName(
-                                sambaProducts,
-                                resolvedProductName,
-                                textBoxMenuName.Text);
-                        }
-                    }
-
-                    string priceCommand = commandPrice
-                        .Replace("[NAME]", SyncSafety.EscapeGraphQlString(resolvedProductName))
-                        .Replace("[PRICE]", price);
-                    try
-                    {
-                        if (PostRequest(token, priceCommand) != null)
-                            Logger("Dine-in product price checked.");
-                    }
-                    catch
-                    {
-                        Logger("Dine-in product price update did not complete.");
-                    }
-
-                    string portion = "\"Normal\"";
-                    var tags = new List<string>();
-                    var notes = new List<string>();
-                    if (!string.IsNullOrWhiteSpace(dish.unsync_food_name))
-                        notes.Add("Online - " + dish.unsync_food_name.Trim());
-                    if (!string.IsNullOrWhiteSpace(dish.notes))
-                        notes.Add(dish.notes.Trim());
-
-                    if (dish.option_sets != null)
-                    {
-                        foreach (OptionSetClass optionSet in dish.option_sets)
-                        {
-                            if (optionSet == null || optionSet.options == null)
-                                continue;
-
-                            foreach (OptionClass option in optionSet.options)
-                            {
-                                if (option == null || string.IsNullOrWhiteSpace(option.name))
-                                    continue;
-
-                                string cleanOption = option.name.Trim();
-                                if (portionOptions.Contains(cleanOption))
-                                    portion = JsonConvert.ToString(cleanOption);
-                                string presentedOption = RequestLabelFormatter.RequestValue(
-                                    optionSet.name,
-                                    cleanOption,
-                                    canonicalQuantityOptions);
-                                tags.Add("{tagName:\"Food Note\",tag:\"" +
-                                    SyncSafety.EscapeGraphQlString(presentedOption) + "\"}");
-                                notes.Add(presentedOption +
-                                    (string.IsNullOrWhiteSpace(option.quantity)
-                                        ? string.Empty
-                                        : " x" + option.quantity));
-                            }
-                        }
-                    }
-
-                    string tagsText = tags.Count == 0
-                        ? "[]"
-                        : "[" + string.Join(",", tags) + "]";
-                    string noteText = string.Join("; ", notes);
-                    string orderCommand = commandOrder
-                        .Replace("[QUANTITY]", qty)
-                        .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
-                        .Replace("[PORTIONS]", portion)
-                        .Replace("[TAGS]", tagsText)
-                        .Replace("[MENU]", "")
-                        .Replace("[PRICE]", unitPrice)
-                        .Replace("[NOTE]", SyncSafety.EscapeGraphQlString(noteText))
-                        .Replace("[SUBMITTED]", "Submitted");
-                    graphOrders.Add(orderCommand);
-                    compatibilityOrders.Add(commandOrder
-                        .Replace("[QUANTITY]", qty)
-                        .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
-                        .Replace("[PORTIONS]", portion)
-                        .Replace("[TAGS]", "[]")
-                        .Replace("[MENU]", "")
-                        .Replace("[PRICE]", unitPrice)
-                        .Replace("[NOTE]", SyncSafety.EscapeGraphQlString(noteText))
-                        .Replace("[SUBMITTED]", "Submitted"));
-                }
+                if (!AppendDishOrders(token, order, sambaProducts, portionOptions, canonicalQuantityOptions, graphOrders, compatibilityOrders, out failure))
+                    return false;
             }
             if (graphOrders.Count == 0)
             {
@@ -329,6 +131,219 @@ namespace SambaPOSExt
                 .Replace("[ORDERS]", string.Join(",", compatibilityOrders))
                 .Replace("[CALCULATIONS]", SyncSafety.DineInCalculations(
                     dineInStripFees, totalTips, fees));
+            return true;
+        }
+
+        private static HashSet<string> LoadPortionOptions()
+        {
+            return new HashSet<string>(
+                File.Exists(Path.Combine(Application.StartupPath, "portions.json"))
+                    ? File.ReadAllText(Path.Combine(Application.StartupPath, "portions.json"))
+                        .Split(',').Select(value => value.Trim()).Where(value => value.Length > 0)
+                    : Enumerable.Empty<string>(),
+                StringComparer.OrdinalIgnoreCase);
+        }
+
+        // The order lines of one cloud order: each dish resolved or created in SambaPOS, priced, with its options as Food Note tags.
+        private bool AppendDishOrders(string token, OrderClass order, JToken sambaProducts, HashSet<string> portionOptions,
+            IReadOnlyList<string> canonicalQuantityOptions, List<string> graphOrders, List<string> compatibilityOrders, out string failure)
+        {
+            failure = string.Empty;
+            foreach (DishClass dish in order.dishes)
+            {
+                if (dish == null || string.IsNullOrWhiteSpace(dish.name))
+                {
+                    failure = "dish-name-missing";
+                    return false;
+                }
+
+                bool exactMatch;
+                bool ambiguousMatch;
+                string resolvedProductName = SyncSafety.ResolveProductName(
+                    sambaProducts,
+                    dish.name,
+                    textBoxMenuName.Text,
+                    out exactMatch,
+                    out ambiguousMatch);
+
+                if (!exactMatch && !ambiguousMatch)
+                {
+                    JToken targetedProducts = QueryProduct(token, dish.name);
+                    if (targetedProducts == null)
+                    {
+                        failure = "targeted-product-list-unavailable:" + dish.name;
+                        return false;
+                    }
+                    resolvedProductName = SyncSafety.ResolveProductName(
+                        targetedProducts,
+                        dish.name,
+                        textBoxMenuName.Text,
+                        out exactMatch,
+                        out ambiguousMatch);
+                }
+                if (string.IsNullOrWhiteSpace(resolvedProductName) || ambiguousMatch)
+                {
+                    failure = "menu-match-ambiguous:" + dish.name;
+                    return false;
+                }
+
+                if (!string.Equals(
+                    resolvedProductName.Trim(),
+                    (dish.name ?? string.Empty).Trim(),
+                    StringComparison.OrdinalIgnoreCase) &&
+                    string.IsNullOrWhiteSpace(dish.unsync_food_name))
+                {
+                    dish.unsync_food_name = dish.name;
+                }
+
+                bool validPrice;
+                string price = GraphQlNumber(dish.price, out validPrice);
+                bool validQty;
+                string qty = GraphQlNumber(dish.qty, out validQty);
+                decimal parsedPrice;
+                decimal parsedQty;
+                if (!validPrice || !validQty ||
+                    !decimal.TryParse(price, out parsedPrice) ||
+                    !decimal.TryParse(qty, out parsedQty) || parsedQty <= 0)
+                {
+                    failure = "dish-price-or-quantity-invalid:" + dish.name;
+                    return false;
+                }
+                string unitPrice = (parsedPrice / parsedQty).ToString(CultureInfo.InvariantCulture);
+
+                if (!exactMatch)
+                {
+                    string creationPortions = BuildOnlineProductPortions(dish, portionOptions, price);
+                    string createProductCommand = commandProduct
+                        .Replace("[NAME]", SyncSafety.EscapeGraphQlString(resolvedProductName))
+                        .Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text))
+                        .Replace("[PORTION]", creationPortions);
+                    SambaRequestResult createResult = PostRequestDetailed(
+                        token,
+                        createProductCommand,
+                        true);
+
+                    if (createResult.Outcome == SambaRequestOutcome.Unknown)
+                    {
+                        failure = "product-result-unknown:" + resolvedProductName;
+                        return false;
+                    }
+                    if (createResult.Outcome != SambaRequestOutcome.Success ||
+                        !SyncSafety.HasId(createResult.Data))
+                    {
+                        string confirmedExistingName;
+                        string existingMenuItemName;
+                        if (createResult.Outcome == SambaRequestOutcome.StructuredRejected &&
+                            SyncSafety.TryConfirmExistingProductFromResolver(
+                                createResult.ErrorMessage,
+                                resolvedProductName,
+                                out confirmedExistingName))
+                        {
+                            resolvedProductName = confirmedExistingName;
+                            Logger("Dine-in: SambaPOS confirmed the exact product already exists even though it was omitted from getProducts; using it without creating a duplicate.");
+                        }
+                        else if (createResult.Outcome == SambaRequestOutcome.StructuredRejected &&
+                            SyncSafety.TryResolveSavedProductMapping(
+                                sambaProducts,
+                                dish.name,
+                                out existingMenuItemName))
+                        {
+                            resolvedProductName = existingMenuItemName;
+                            if (string.IsNullOrWhiteSpace(dish.unsync_food_name))
+                            {
+                                dish.unsync_food_name = dish.name;
+                            }
+                            Logger("Dine-in original product creation was rejected; using the operator-approved mapping.");
+                        }
+                        else
+                        {
+                            failure = "product-create-rejected:" + resolvedProductName;
+                            return false;
+                        }
+                    }
+                    else
+                    {
+                        SyncSafety.RememberProductName(
+                            sambaProducts,
+                            resolvedProductName,
+                            textBoxMenuName.Text);
+                    }
+                }
+
+                string priceCommand = commandPrice
+                    .Replace("[NAME]", SyncSafety.EscapeGraphQlString(resolvedProductName))
+                    .Replace("[PRICE]", price);
+                try
+                {
+                    if (PostRequest(token, priceCommand) != null)
+                        Logger("Dine-in product price checked.");
+                }
+                catch
+                {
+                    Logger("Dine-in product price update did not complete.");
+                }
+
+                string portion = "\"Normal\"";
+                var tags = new List<string>();
+                var notes = new List<string>();
+                if (!string.IsNullOrWhiteSpace(dish.unsync_food_name))
+                    notes.Add("Online - " + dish.unsync_food_name.Trim());
+                if (!string.IsNullOrWhiteSpace(dish.notes))
+                    notes.Add(dish.notes.Trim());
+
+                if (dish.option_sets != null)
+                {
+                    foreach (OptionSetClass optionSet in dish.option_sets)
+                    {
+                        if (optionSet == null || optionSet.options == null)
+                            continue;
+
+                        foreach (OptionClass option in optionSet.options)
+                        {
+                            if (option == null || string.IsNullOrWhiteSpace(option.name))
+                                continue;
+
+                            string cleanOption = option.name.Trim();
+                            if (portionOptions.Contains(cleanOption))
+                                portion = JsonConvert.ToString(cleanOption);
+                            string presentedOption = RequestLabelFormatter.RequestValue(
+                                optionSet.name,
+                                cleanOption,
+                                canonicalQuantityOptions);
+                            tags.Add("{tagName:\"Food Note\",tag:\"" +
+                                SyncSafety.EscapeGraphQlString(presentedOption) + "\"}");
+                            notes.Add(presentedOption +
+                                (string.IsNullOrWhiteSpace(option.quantity)
+                                    ? string.Empty
+                                    : " x" + option.quantity));
+                        }
+                    }
+                }
+
+                string tagsText = tags.Count == 0
+                    ? "[]"
+                    : "[" + string.Join(",", tags) + "]";
+                string noteText = string.Join("; ", notes);
+                string orderCommand = commandOrder
+                    .Replace("[QUANTITY]", qty)
+                    .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
+                    .Replace("[PORTIONS]", portion)
+                    .Replace("[TAGS]", tagsText)
+                    .Replace("[MENU]", "")
+                    .Replace("[PRICE]", unitPrice)
+                    .Replace("[NOTE]", SyncSafety.EscapeGraphQlString(noteText))
+                    .Replace("[SUBMITTED]", "Submitted");
+                graphOrders.Add(orderCommand);
+                compatibilityOrders.Add(commandOrder
+                    .Replace("[QUANTITY]", qty)
+                    .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
+                    .Replace("[PORTIONS]", portion)
+                    .Replace("[TAGS]", "[]")
+                    .Replace("[MENU]", "")
+                    .Replace("[PRICE]", unitPrice)
+                    .Replace("[NOTE]", SyncSafety.EscapeGraphQlString(noteText))
+                    .Replace("[SUBMITTED]", "Submitted"));
+            }
             return true;
         }
 

@@ -7,12 +7,6 @@ namespace SambaPOSExt
 {
     public partial class FormMain
     {
-        private void timer1_Tick(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void BWCloudDownload_DoWork(object sender, DoWorkEventArgs e) { throw new NotImplementedException(); }
-        private void BWCloudDownload_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { throw new NotImplementedException(); }
-        private void downloadOrdersToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void listViewOrders_SelectedIndexChanged(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void buttonSyncThis_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         internal bool ProcessDineInQueue(bool force, string orderId) { throw new NotImplementedException(); }
         private void pendingTablesButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void reprintButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }

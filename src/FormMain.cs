@@ -230,6 +230,7 @@ private Button reprintButton;
             Licensed = licensed;
             timerDineInBatch.Enabled = licensed;
             timer1.Enabled = false;
+            timerStartupSyncDelay.Enabled = licensed;
             buttonSyncThis.Enabled = licensed;
             timerMerge.Enabled = false;
             buttonManualMerge.Enabled = licensed && false;

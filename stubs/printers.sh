@@ -11,6 +11,8 @@ if ! lpstat -r 2>/dev/null | grep -q "is running"; then
     cupsd
     for _ in $(seq 1 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
 fi
+# Number each PDF by its job id, so one job's file never replaces another's.
+sed -i 's/^#\?Label .*/Label 1/' /etc/cups/cups-pdf.conf
 ppd=$(ls /usr/share/ppd/cups-pdf/*.ppd 2>/dev/null | head -n 1)
 for queue in Receipt Kitchen; do
     lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v cups-pdf:/ ${ppd:+-P "$ppd"}
