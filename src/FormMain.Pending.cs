@@ -7,7 +7,6 @@ namespace SambaPOSExt
 {
     public partial class FormMain
     {
-        internal bool ProcessDineInQueue(bool force, string orderId) { throw new NotImplementedException(); }
         private void pendingTablesButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void reprintButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void exportDiagnosticsButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
@@ -19,11 +18,6 @@ namespace SambaPOSExt
         private void toolStripMenuItem4_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void exitToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void buttonExit_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-    }
-
-    internal sealed class DineInFailureAlertForm : Form
-    {
-        internal DineInFailureAlertForm(string table, string reason, bool outcomeUncertain) { throw new NotImplementedException(); }
     }
 
     internal sealed class CloseAuthorizationForm : Form

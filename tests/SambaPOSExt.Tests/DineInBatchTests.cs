@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using StandIns;
+using Xunit;
+
+namespace SambaPOSExt.Tests
+{
+    [Collection("Program")]
+    public class DineInBatchTests
+    {
+        internal static DineInQueueStore Queue(FormMain form)
+        {
+            return ProgramFixture.Field<DineInQueueStore>(form, "dineInQueue");
+        }
+
+        internal static void Enqueue(FormMain form, string id, string table, string dish)
+        {
+            Assert.True(Queue(form).Enqueue(new DineInQueueItem { OrderId = id, RequestedTable = table, Status = DineInQueueStatus.Pending, OrderPayload = CloudSyncTests.Order(id, "dine_in", table, dish) }));
+        }
+
+        // Processes the queue, closing each failure alert it shows; returns the alerts' texts.
+        internal static string Process(FormMain form, bool force, string orderId)
+        {
+            string alerts = string.Empty;
+            ProgramFixture.Answering(alert => { alerts += string.Join(" ", alert.Controls.Cast<Control>().Select(control => control.Text)); alert.Close(); },
+                () => form.ProcessDineInQueue(force, orderId));
+            return alerts;
+        }
+
+        internal static string[] Pdfs()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pdf") : new string[0];
+        }
+
+        internal static void WaitForPdfs(int count)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(30); Pdfs().Length < count && DateTime.Now < until;) Thread.Sleep(200);
+            Assert.True(Pdfs().Length >= count);
+        }
+
+        [Fact]
+        public void TwoOrdersForOneTableBecomeOnePrintedTicket()
+        {
+            using (StandInServer server = ProgramFixture.Start("Table 1", "Table 2"))
+            using (var form = new FormMain(true))
+            {
+                form.Show();
+                int printed = Pdfs().Length;
+                server.AddCloudOrder(CloudSyncTests.Order("dinein-a", "dine_in", "table 1", "{name:'Soup',qty:'1',price:'6'}"));
+                server.AddCloudOrder(CloudSyncTests.Order("dinein-b", "dine_in", "Table 1", "{name:'Rice',qty:'2',price:'8'}"));
+                CloudSyncTests.Sync(form);
+
+                Assert.True(form.ProcessDineInQueue(true, "dinein-a"));
+                StandInTicket ticket = server.Tickets.Single();
+                Assert.Equal("Table 1", ticket.Entities.Single().Name);
+                Assert.Equal(new[] { "Soup", "Rice" }, ticket.Orders.Select(line => line.Name));
+                Assert.StartsWith("Cloud Dine-in New Orders", ticket.Commands.Single());
+                Assert.Empty(Queue(form).SnapshotPending());
+                Assert.Equal(new[] { "dinein-a", "dinein-b" }, Queue(form).SnapshotState().History.Select(item => item.OrderId).OrderBy(id => id));
+                WaitForPdfs(printed + 2);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownTableWaitsUnmatchedWithoutATicket()
+        {
+            using (StandInServer server = ProgramFixture.Start("Table 1"))
+            using (var form = new FormMain(true))
+            {
+                Enqueue(form, "dinein-c", "Patio 9", "{name:'Soup',qty:'1',price:'6'}");
+                Assert.Contains("Patio 9", Process(form, true, "dinein-c"));
+                Assert.Equal(DineInQueueStatus.Unmatched, Queue(form).SnapshotPending().Single().Status);
+                Assert.Empty(server.Tickets);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownTicketAnswerLeavesTheOrderUncertainAndIsNotPostedAgain()
+        {
+            using (StandInServer server = ProgramFixture.Start("Table 1"))
+            using (var form = new FormMain(true))
+            {
+                server.DropAddTicketResponses = 1;
+                Enqueue(form, "dinein-d", "Table 1", "{name:'Soup',qty:'1',price:'6'}");
+                Assert.Contains("Check SambaPOS", Process(form, true, "dinein-d"));
+                Process(form, true, "dinein-d");
+                Assert.Single(server.Tickets);
+                Assert.Equal(DineInQueueStatus.CreationUncertain, Queue(form).SnapshotPending().Single().Status);
+            }
+        }
+
+        [Fact]
+        public void AGroupWhoseWindowHasNotPassedWaits()
+        {
+            using (StandInServer server = ProgramFixture.Start("Table 1"))
+            using (var form = new FormMain(true))
+            {
+                Enqueue(form, "dinein-e", "Table 1", "{name:'Soup',qty:'1',price:'6'}");
+                Assert.False(form.ProcessDineInQueue(false, null));
+                Assert.Empty(server.Tickets);
+                Assert.Equal("Table 1", Queue(form).SnapshotPending().Single().AssignedTable);
+            }
+        }
+    }
+}
