@@ -7,11 +7,6 @@ namespace SambaPOSExt
 {
     public partial class FormMain
     {
-        private void pendingTablesButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void reprintButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void exportDiagnosticsButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void mapProblemFoodButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
-        private void savedMappingsButton_Click(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void ShowMergePrintSettings(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void ShowPickupDeliveryPrintSettings(object sender, EventArgs e) { throw new NotImplementedException(); }
         private void toolStripMenuItem3_Click(object sender, EventArgs e) { throw new NotImplementedException(); }

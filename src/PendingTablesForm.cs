@@ -178,7 +178,7 @@ namespace SambaPOSExt
                 }
             }
             finally { detailsView.EndUpdate(); groupsView.EndUpdate(); }
-            if (groups.Count == 0) { status.Text = "No pending dine-in orders."; countdown.Text = string.Empty; }
+            if (groups.Count == 0) { status.Text = "No pending dine-in orders."; countdown.Text = string.Empty; detailsView.Items.Clear(); }
             else countdown.Text = "Window: " + window + " second(s). Rows refresh every 2 seconds.";
         }
     }

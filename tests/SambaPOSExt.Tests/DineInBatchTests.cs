@@ -25,7 +25,7 @@ namespace SambaPOSExt.Tests
         internal static string Process(FormMain form, bool force, string orderId)
         {
             string alerts = string.Empty;
-            ProgramFixture.Answering(alert => { alerts += string.Join(" ", alert.Controls.Cast<Control>().Select(control => control.Text)); alert.Close(); },
+            ProgramFixture.Answering(alert => { alerts += ProgramFixture.DialogText(alert); alert.Close(); },
                 () => form.ProcessDineInQueue(force, orderId));
             return alerts;
         }

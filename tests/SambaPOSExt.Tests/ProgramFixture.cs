@@ -81,6 +81,37 @@ namespace SambaPOSExt.Tests
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
+        // The jobs that CUPS printed on a queue (stubs/printers.sh makes each a PDF).
+        internal static int CompletedJobs(string queue)
+        {
+            var lpstat = new System.Diagnostics.ProcessStartInfo("lpstat", "-W completed -o " + queue) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(lpstat))
+                return process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        }
+
+        internal static void WaitForJobs(string queue, int count)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(30); CompletedJobs(queue) < count && DateTime.Now < until;) System.Threading.Thread.Sleep(200);
+            Assert.True(CompletedJobs(queue) >= count);
+        }
+
+        internal static T Find<T>(Control root, string text = null) where T : Control
+        {
+            foreach (Control control in root.Controls)
+            {
+                T found = control as T != null && (text == null || control.Text == text) ? (T)control : Find<T>(control, text);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        // The text of a dialog: a MessageBox's message (Mono keeps it in msgbox_text), else its controls' texts.
+        internal static string DialogText(Form dialog)
+        {
+            FieldInfo message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            return message != null ? (string)message.GetValue(dialog) : string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text));
+        }
+
         // Runs action while each dialog it opens is handed to answer, which closes it.
         internal static void Answering(Action<Form> answer, Action action)
         {
