@@ -44,5 +44,16 @@ namespace SambaPOSExt.Tests
             DineInQueueItem interrupted = new DineInQueueStore(path).SnapshotPending().Single();
             Assert.Equal(DineInQueueStatus.CreationUncertain, interrupted.Status);
         }
+
+        [Fact]
+        public void ClearingTheHistoryLetsAProcessedOrderBeQueuedAgain()
+        {
+            var store = new DineInQueueStore(Path.Combine(folder, "dinein-queue.json"));
+            Assert.True(store.Enqueue(Item("order-3")));
+            Assert.True(store.Cancel("order-3", null));
+            Assert.False(store.Enqueue(Item("order-3")));
+            store.ClearProcessedHistory();
+            Assert.True(store.Enqueue(Item("order-3")));
+        }
     }
 }

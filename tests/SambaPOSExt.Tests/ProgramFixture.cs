@@ -112,7 +112,7 @@ namespace SambaPOSExt.Tests
             return message != null ? (string)message.GetValue(dialog) : string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text));
         }
 
-        // Runs action while each dialog it opens is handed to answer, which closes it.
+        // Runs action while each dialog it opens is handed to answer (after the timer's tick, so that answer may open dialogs too), which closes it.
         internal static void Answering(Action<Form> answer, Action action)
         {
             var seen = new HashSet<Form>();
@@ -121,7 +121,7 @@ namespace SambaPOSExt.Tests
                 timer.Tick += (sender, args) =>
                 {
                     foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.Modal && seen.Add(form)).ToList())
-                        answer(form);
+                        form.BeginInvoke(answer, form);
                 };
                 timer.Start();
                 action();
