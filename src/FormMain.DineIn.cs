@@ -16,6 +16,11 @@ namespace SambaPOSExt
         // Makes the due table groups SambaPOS tickets and prints them; true when orderId left the queue.
         internal bool ProcessDineInQueue(bool force, string orderId)
         {
+            if (!Licensed)
+            {
+                Logger("Dine-in orders are not processed: this copy is not licensed.");
+                return false;
+            }
             if (!dineInOperationGate.TryEnter()) return false;
             try
             {

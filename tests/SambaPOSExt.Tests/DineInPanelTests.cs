@@ -14,11 +14,6 @@ namespace SambaPOSExt.Tests
     {
         private const string Soup = "{name:'Soup',qty:'1',price:'6'}";
 
-        private static void Click(FormMain form, string handler, Action<Form> answer)
-        {
-            ProgramFixture.Answering(answer, () => ProgramFixture.Call(form, handler, null, EventArgs.Empty));
-        }
-
         [Fact]
         public void PendingTablesHoldsOneOrderAndCancelsAnother()
         {
@@ -27,7 +22,7 @@ namespace SambaPOSExt.Tests
             {
                 DineInBatchTests.Enqueue(form, "dinein-h", "Table 1", Soup);
                 DineInBatchTests.Enqueue(form, "dinein-x", "Table 2", Soup);
-                Click(form, "pendingTablesButton_Click", dialog =>
+                ProgramFixture.Click(form, "pendingTablesButton_Click", dialog =>
                 {
                     ListView groups = ProgramFixture.Field<ListView>(dialog, "groupsView");
                     ProgramFixture.Find<Button>(dialog, "Hold").PerformClick();
@@ -76,7 +71,7 @@ namespace SambaPOSExt.Tests
                 Assert.True(ProgramFixture.Field<DailyOrderArchive>(form, "dailyOrderArchive").Archive(
                     new[] { CloudSyncTests.Order("pickup-9", "pickup", string.Empty, Soup).ToObject<OrderClass>() }, DateTime.Now, out error));
                 int printed = ProgramFixture.CompletedJobs("Receipt");
-                Click(form, "reprintButton_Click", dialog =>
+                ProgramFixture.Click(form, "reprintButton_Click", dialog =>
                 {
                     if (!(dialog is ReprintForm)) { dialog.Close(); return; }
                     ProgramFixture.Find<ListView>(dialog).Items[0].Selected = true;
@@ -97,7 +92,7 @@ namespace SambaPOSExt.Tests
                 form.SaveRegitry("CloudSync", "1.0", "Password", "secret");
                 DineInBatchTests.Enqueue(form, "dinein-z", "Table 1", Soup);
                 string zipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
-                Click(form, "exportDiagnosticsButton_Click", dialog =>
+                ProgramFixture.Click(form, "exportDiagnosticsButton_Click", dialog =>
                 {
                     ComboBox fileName = dialog.Controls.OfType<ComboBox>().FirstOrDefault(box => box.Text.StartsWith("online-order-me-diagnostics"));
                     if (fileName == null) { dialog.Close(); return; }
@@ -126,7 +121,7 @@ namespace SambaPOSExt.Tests
                 DineInBatchTests.Enqueue(form, "dinein-m", "Table 1", "{name:'Pad  Thai',qty:'1',price:'12'}");
                 Assert.Contains("product-create-rejected:Pad  Thai", DineInBatchTests.Process(form, true, "dinein-m"));
 
-                Click(form, "mapProblemFoodButton_Click", dialog =>
+                ProgramFixture.Click(form, "mapProblemFoodButton_Click", dialog =>
                 {
                     if (!(dialog is TemporaryFoodNameForm)) { dialog.Close(); return; }
                     ProgramFixture.Find<ComboBox>(dialog).SelectedItem = "Pad Thai";
@@ -136,7 +131,7 @@ namespace SambaPOSExt.Tests
                 Assert.Empty(DineInBatchTests.Queue(form).SnapshotPending());
 
                 string shown = string.Empty;
-                Click(form, "savedMappingsButton_Click", dialog => { shown = ProgramFixture.DialogText(dialog); dialog.Close(); });
+                ProgramFixture.Click(form, "savedMappingsButton_Click", dialog => { shown = ProgramFixture.DialogText(dialog); dialog.Close(); });
                 Assert.Contains("Pad  Thai  ->  Pad Thai", shown);
             }
         }

@@ -112,6 +112,12 @@ namespace SambaPOSExt.Tests
             return message != null ? (string)message.GetValue(dialog) : string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text));
         }
 
+        // Runs one of the form's event handlers while each dialog it opens is handed to answer.
+        internal static void Click(FormMain form, string handler, Action<Form> answer)
+        {
+            Answering(answer, () => Call(form, handler, null, EventArgs.Empty));
+        }
+
         // Runs action while each dialog it opens is handed to answer (after the timer's tick, so that answer may open dialogs too), which closes it.
         internal static void Answering(Action<Form> answer, Action action)
         {

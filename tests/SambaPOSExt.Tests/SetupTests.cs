@@ -10,11 +10,6 @@ namespace SambaPOSExt.Tests
     [Collection("Program")]
     public class SetupTests
     {
-        private static void Click(FormMain form, string handler, Action<Form> answer)
-        {
-            ProgramFixture.Answering(answer, () => ProgramFixture.Call(form, handler, null, EventArgs.Empty));
-        }
-
         private static void SetPrinter(Form dialog, int index, bool enabled, string printer, int copies)
         {
             ProgramFixture.Find<CheckBox>(dialog, "Printer " + (index + 1)).Checked = enabled;
@@ -28,7 +23,7 @@ namespace SambaPOSExt.Tests
             using (StandInServer server = ProgramFixture.Start())
             using (var form = new FormMain(true))
             {
-                Click(form, "ShowMergePrintSettings", dialog =>
+                ProgramFixture.Click(form, "ShowMergePrintSettings", dialog =>
                 {
                     SetPrinter(dialog, 0, true, "Kitchen", 1);
                     SetPrinter(dialog, 1, true, "Receipt", 3);
@@ -47,7 +42,7 @@ namespace SambaPOSExt.Tests
             using (var form = new FormMain(true))
             {
                 form.Show();
-                Click(form, "ShowPickupDeliveryPrintSettings", dialog =>
+                ProgramFixture.Click(form, "ShowPickupDeliveryPrintSettings", dialog =>
                 {
                     SetPrinter(dialog, 0, false, "Kitchen", 1);
                     SetPrinter(dialog, 1, true, "Receipt", 2);
@@ -83,7 +78,7 @@ namespace SambaPOSExt.Tests
             using (StandInServer server = ProgramFixture.Start())
             using (var form = new FormMain(true))
             {
-                Click(form, "toolStripMenuItem3_Click", dialog =>
+                ProgramFixture.Click(form, "toolStripMenuItem3_Click", dialog =>
                 {
                     if (!(dialog is TemplateEditorForm)) { dialog.Close(); return; }
                     ProgramFixture.Find<TextBox>(dialog).Text = "<thermal-template><header>Thai House {{header}}</header><items><item>{{quantity}} x {{name}}</item></items></thermal-template>";
@@ -111,7 +106,7 @@ namespace SambaPOSExt.Tests
                 Assert.True(form.Visible);
                 Assert.True(ProgramFixture.Field<Timer>(form, "timerDineInBatch").Enabled);
 
-                Click(form, "exitToolStripMenuItem_Click", dialog => dialog.DialogResult = DialogResult.OK);
+                ProgramFixture.Click(form, "exitToolStripMenuItem_Click", dialog => dialog.DialogResult = DialogResult.OK);
                 Assert.False(form.Visible);
                 Assert.False(ProgramFixture.Field<Timer>(form, "timerDineInBatch").Enabled);
                 Assert.False(ProgramFixture.Field<Timer>(form, "timerStartupSyncDelay").Enabled);
