@@ -50,7 +50,7 @@ namespace SambaPOSExt
                 var result = (Tuple<List<OrderClass>, bool>)e.Result;
                 CloudOrders = result.Item1;
                 ShowCloudOrders();
-                if (result.Item2 && Licensed) SyncCloudOrders(CloudOrders);
+                if (result.Item2) SyncCloudOrders(CloudOrders);
             }
             timer1.Enabled = Licensed;
         }

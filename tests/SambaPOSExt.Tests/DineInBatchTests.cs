@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using StandIns;
 using Xunit;
@@ -30,18 +28,6 @@ namespace SambaPOSExt.Tests
             return alerts;
         }
 
-        internal static string[] Pdfs()
-        {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pdf") : new string[0];
-        }
-
-        internal static void WaitForPdfs(int count)
-        {
-            for (DateTime until = DateTime.Now.AddSeconds(30); Pdfs().Length < count && DateTime.Now < until;) Thread.Sleep(200);
-            Assert.True(Pdfs().Length >= count);
-        }
-
         [Fact]
         public void TwoOrdersForOneTableBecomeOnePrintedTicket()
         {
@@ -49,7 +35,7 @@ namespace SambaPOSExt.Tests
             using (var form = new FormMain(true))
             {
                 form.Show();
-                int printed = Pdfs().Length;
+                int kitchen = ProgramFixture.LastJob("Kitchen"), receipt = ProgramFixture.LastJob("Receipt");
                 server.AddCloudOrder(CloudSyncTests.Order("dinein-a", "dine_in", "table 1", "{name:'Soup',qty:'1',price:'6'}"));
                 server.AddCloudOrder(CloudSyncTests.Order("dinein-b", "dine_in", "Table 1", "{name:'Rice',qty:'2',price:'8'}"));
                 CloudSyncTests.Sync(form);
@@ -61,7 +47,8 @@ namespace SambaPOSExt.Tests
                 Assert.StartsWith("Cloud Dine-in New Orders", ticket.Commands.Single());
                 Assert.Empty(Queue(form).SnapshotPending());
                 Assert.Equal(new[] { "dinein-a", "dinein-b" }, Queue(form).SnapshotState().History.Select(item => item.OrderId).OrderBy(id => id));
-                WaitForPdfs(printed + 2);
+                ProgramFixture.WaitForJobAfter("Kitchen", kitchen);
+                ProgramFixture.WaitForJobAfter("Receipt", receipt);
             }
         }
 

@@ -70,7 +70,7 @@ namespace SambaPOSExt.Tests
                 string error;
                 Assert.True(ProgramFixture.Field<DailyOrderArchive>(form, "dailyOrderArchive").Archive(
                     new[] { CloudSyncTests.Order("pickup-9", "pickup", string.Empty, Soup).ToObject<OrderClass>() }, DateTime.Now, out error));
-                int printed = ProgramFixture.CompletedJobs("Receipt");
+                int printed = ProgramFixture.LastJob("Receipt");
                 ProgramFixture.Click(form, "reprintButton_Click", dialog =>
                 {
                     if (!(dialog is ReprintForm)) { dialog.Close(); return; }
@@ -79,7 +79,7 @@ namespace SambaPOSExt.Tests
                     ProgramFixture.Find<Button>(dialog, "Print Reprint").PerformClick();
                 });
                 Assert.Contains("Reprint of order pickup-9 (Receipt, 1 copies): Printed", ProgramFixture.Log());
-                ProgramFixture.WaitForJobs("Receipt", printed + 1);
+                ProgramFixture.WaitForJobAfter("Receipt", printed);
             }
         }
 

@@ -81,18 +81,20 @@ namespace SambaPOSExt.Tests
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
-        // The jobs that CUPS printed on a queue (stubs/printers.sh makes each a PDF).
-        internal static int CompletedJobs(string queue)
+        // The id of the last job that CUPS printed on a queue (stubs/printers.sh makes each a PDF), 0 for none.
+        internal static int LastJob(string queue)
         {
             var lpstat = new System.Diagnostics.ProcessStartInfo("lpstat", "-W completed -o " + queue) { UseShellExecute = false, RedirectStandardOutput = true };
             using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(lpstat))
-                return process.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                return process.StandardOutput.ReadToEnd().Split('\n').Select(line => line.Split(' ')[0])
+                    .Where(job => job.StartsWith(queue + "-")).Select(job => int.Parse(job.Substring(queue.Length + 1))).DefaultIfEmpty(0).Max();
         }
 
-        internal static void WaitForJobs(string queue, int count)
+        // Waits until the queue printed a job after the one given.
+        internal static void WaitForJobAfter(string queue, int job)
         {
-            for (DateTime until = DateTime.Now.AddSeconds(30); CompletedJobs(queue) < count && DateTime.Now < until;) System.Threading.Thread.Sleep(200);
-            Assert.True(CompletedJobs(queue) >= count);
+            for (DateTime until = DateTime.Now.AddSeconds(30); LastJob(queue) <= job && DateTime.Now < until;) System.Threading.Thread.Sleep(200);
+            Assert.True(LastJob(queue) > job);
         }
 
         internal static T Find<T>(Control root, string text = null) where T : Control

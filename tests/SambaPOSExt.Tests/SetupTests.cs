@@ -49,10 +49,10 @@ namespace SambaPOSExt.Tests
                     ProgramFixture.Find<Button>(dialog, "Save").PerformClick();
                 });
                 Assert.Equal("Receipt", form.LoadRegitry("CloudSync", "1.0", "Printer Job 2"));
-                int printed = ProgramFixture.CompletedJobs("Receipt");
+                int printed = ProgramFixture.LastJob("Receipt");
                 ProgramFixture.Call(form, "PrintSyncedTicket", CloudSyncTests.Order("pickup-p", "pickup", string.Empty, "{name:'Soup',qty:'1',price:'6'}").ToObject<OrderClass>(), "7", null);
                 Assert.Contains("Synced ticket 7 Windows Printer outcome: Printed", ProgramFixture.Log());
-                ProgramFixture.WaitForJobs("Receipt", printed + 2);
+                ProgramFixture.WaitForJobAfter("Receipt", printed + 1);
             }
         }
 
