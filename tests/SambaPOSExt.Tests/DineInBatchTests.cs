@@ -81,6 +81,27 @@ namespace SambaPOSExt.Tests
         }
 
         [Fact]
+        public void AFailedPrintIsRetriedWithoutASecondTicket()
+        {
+            using (StandInServer server = ProgramFixture.Start("Table 1"))
+            using (var form = new FormMain(true))
+            {
+                // Until the window loads its settings no printer is active, so the print fails and may be retried.
+                Enqueue(form, "dinein-p", "Table 1", "{name:'Soup',qty:'1',price:'6'}");
+                Assert.False(form.ProcessDineInQueue(true, "dinein-p"));
+                DineInQueueItem waiting = Queue(form).SnapshotPending().Single();
+                Assert.Equal(1, waiting.Print.Attempts);
+                Assert.Equal(DineInQueueStatus.Processing, waiting.Status);
+
+                form.Show();
+                Assert.False(form.ProcessDineInQueue(false, null));
+                Assert.True(form.ProcessOrRetryNow("dinein-p"));
+                Assert.Single(server.Tickets);
+                Assert.Empty(Queue(form).SnapshotPending());
+            }
+        }
+
+        [Fact]
         public void AGroupWhoseWindowHasNotPassedWaits()
         {
             using (StandInServer server = ProgramFixture.Start("Table 1"))

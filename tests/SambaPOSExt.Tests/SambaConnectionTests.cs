@@ -23,6 +23,38 @@ namespace SambaPOSExt.Tests
         }
 
         [Fact]
+        public void SyncSafetyRulesForRejectionsIdsAndCalculations()
+        {
+            string confirmed;
+            Assert.True(SyncSafety.TryConfirmExistingProductFromResolver("A product named \"Pad Thai\" already exists.", "pad thai ", out confirmed));
+            Assert.Equal("Pad Thai", confirmed);
+            Assert.False(SyncSafety.TryConfirmExistingProductFromResolver("A product named \"Pad Thai\" already exists.", "Pad  Thai", out confirmed));
+            Assert.False(SyncSafety.TryConfirmExistingProductFromResolver("Product \"Pad Thai\" was not found.", "Pad Thai", out confirmed));
+
+            string id;
+            Assert.True(SyncSafety.TryNormalizePositiveIntegerId(" 007", out id));
+            Assert.Equal("7", id);
+            Assert.False(SyncSafety.TryNormalizePositiveIntegerId("0", out id) || SyncSafety.TryNormalizePositiveIntegerId("-3", out id) || SyncSafety.TryNormalizePositiveIntegerId("12a", out id));
+
+            Assert.Equal("[{name:\"Tip\",amount:2.5}]", SyncSafety.DineInCalculations(true, 2.5m, 4m));
+            Assert.Equal("[{name:\"Tip\",amount:2.5},{name:\"Service Charge\",amount:4}]", SyncSafety.DineInCalculations(false, 2.5m, 4m));
+        }
+
+        [Fact]
+        public void TableMatcherMatchesOnlyTheSameNameOrAConfirmedAlias()
+        {
+            string[] tables = { "Table 1", "Patio  2", "patio 2", "Bar" };
+            var aliases = new System.Collections.Generic.List<TableAlias>();
+            Assert.Equal("Table 1", TableMatcher.Resolve(" table   1 ", tables, aliases).Entity);
+            Assert.Equal(TableMatchKind.Ambiguous, TableMatcher.Resolve("Patio 2", tables, aliases).Kind);
+            Assert.Equal(TableMatchKind.Unmatched, TableMatcher.Resolve("Counter", tables, aliases).Kind);
+            TableMatcher.RememberAlias(aliases, "Counter", "Bar");
+            TableMatchResult alias = TableMatcher.Resolve("counter", tables, aliases);
+            Assert.Equal(TableMatchKind.Matched, alias.Kind);
+            Assert.Equal("Bar", alias.Entity);
+        }
+
+        [Fact]
         public void PostRequestDetailedTellsSuccessRejectionAndFailure()
         {
             using (var server = ProgramFixture.Start())
