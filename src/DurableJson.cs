@@ -27,12 +27,7 @@ namespace SambaPOSExt
 
         internal static void Write<T>(string path, T value)
         {
-            string temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
-            File.WriteAllText(temporary, JsonConvert.SerializeObject(value, Formatting.Indented), new UTF8Encoding(false));
-            using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
-                stream.Flush(true);
-            if (File.Exists(path)) File.Replace(temporary, path, DineInQueueStore.BackupPath(path), true);
-            else File.Move(temporary, path);
+            SyncSafety.AtomicWriteText(path, JsonConvert.SerializeObject(value, Formatting.Indented), DineInQueueStore.BackupPath(path));
         }
     }
 }

@@ -26,9 +26,17 @@ namespace SambaPOSExt
 
         internal static void AtomicWriteLines(string path, IEnumerable<string> lines)
         {
+            AtomicWriteText(path, string.Concat(lines.Select(line => line + Environment.NewLine)), null);
+        }
+
+        // Writes a temporary file flushed to disk, then swaps it in; the replaced file is kept at backupPath when one is named.
+        internal static void AtomicWriteText(string path, string text, string backupPath)
+        {
             string temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
-            File.WriteAllLines(temporary, lines, new UTF8Encoding(false));
-            if (File.Exists(path)) File.Replace(temporary, path, null);
+            File.WriteAllText(temporary, text, new UTF8Encoding(false));
+            using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
+                stream.Flush(true);
+            if (File.Exists(path)) File.Replace(temporary, path, backupPath, true);
             else File.Move(temporary, path);
         }
 
