@@ -84,7 +84,7 @@ namespace SambaPOSExt
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(new DailyOrderArchiveFile { Version = 1, Orders = entries });
                 if (System.Text.Encoding.UTF8.GetByteCount(json) > MaxBytes) { error = "Daily order archive reached its 16 MB safety limit."; return false; }
                 File.WriteAllText(temp, json, new System.Text.UTF8Encoding(false));
-                using (FileStream stream = File.Open(temp, FileMode.Open, FileAccess.Read, FileShare.Read)) stream.Flush(true);
+                using (FileStream stream = File.Open(temp, FileMode.Open, FileAccess.Write, FileShare.Read)) stream.Flush(true);
                 if (File.Exists(path)) { string backup = path + ".previous"; File.Replace(temp, path, backup, true); if (File.Exists(backup)) File.Delete(backup); }
                 else File.Move(temp, path);
                 return true;

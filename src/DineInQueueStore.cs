@@ -60,7 +60,7 @@ namespace SambaPOSExt
             if (item == null || string.IsNullOrWhiteSpace(item.OrderId)) return false;
             lock (sync)
             {
-                if (state.Items.Any(existing => string.Equals(existing.OrderId, item.OrderId, StringComparison.Ordinal)) || processedOrderIds.Contains(item.OrderId.Trim())) return false;
+                if (state.Items.Any(existing => string.Equals(existing.OrderId, item.OrderId.Trim(), StringComparison.Ordinal)) || processedOrderIds.Contains(item.OrderId.Trim())) return false;
                 if (state.Items.Count >= 1000) return false;
                 DineInQueueItem clone = item.Clone();
                 clone.OrderId = clone.OrderId.Trim();
@@ -74,30 +74,36 @@ namespace SambaPOSExt
 
         internal bool Hold(string orderId, string reason)
         {
-            DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (existing != null && existing.Print != null && existing.Print.HasTicket)
+            lock (sync)
             {
-                return false;
-            }
+                DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                if (existing != null && existing.Print != null && existing.Print.HasTicket)
+                {
+                    return false;
+                }
 
-            return UpdateItem(orderId, item =>
-            {
-                item.Status = DineInQueueStatus.Held;
-                item.FailureReason = reason ?? "Held by operator.";
-            });
+                return UpdateItem(orderId, item =>
+                {
+                    item.Status = DineInQueueStatus.Held;
+                    item.FailureReason = reason ?? "Held by operator.";
+                });
+            }
         }
 
         internal bool Cancel(string orderId, string reason)
         {
-            DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (existing != null && existing.Print != null && existing.Print.HasTicket)
+            lock (sync)
             {
-                // Do not destroy a ticket that may be physically printed; require manual
-                // review/reprint/administrative handling instead.
-                return false;
-            }
+                DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                if (existing != null && existing.Print != null && existing.Print.HasTicket)
+                {
+                    // Do not destroy a ticket that may be physically printed; require manual
+                    // review/reprint/administrative handling instead.
+                    return false;
+                }
 
-            return UpdateAndMoveToHistory(orderId, DineInQueueStatus.Cancelled, reason ?? "Cancelled by operator.");
+                return UpdateAndMoveToHistory(orderId, DineInQueueStatus.Cancelled, reason ?? "Cancelled by operator.");
+            }
         }
 
         internal bool ProcessNow(string orderId)
@@ -153,19 +159,22 @@ namespace SambaPOSExt
             {
                 return false;
             }
-            DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (existing != null && existing.Print != null && existing.Print.HasTicket)
+            lock (sync)
             {
-                return false;
-            }
+                DineInQueueItem existing = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                if (existing != null && existing.Print != null && existing.Print.HasTicket)
+                {
+                    return false;
+                }
 
-            return UpdateItem(orderId, item =>
-            {
-                item.AssignedTable = table.Trim();
-                item.GroupKey = TableMatcher.ExactKey(item.AssignedTable);
-                item.Status = DineInQueueStatus.Pending;
-                item.FailureReason = string.Empty;
-            });
+                return UpdateItem(orderId, item =>
+                {
+                    item.AssignedTable = table.Trim();
+                    item.GroupKey = TableMatcher.ExactKey(item.AssignedTable);
+                    item.Status = DineInQueueStatus.Pending;
+                    item.FailureReason = string.Empty;
+                });
+            }
         }
 
         internal int AssignMatchingRequestedTables(string orderId, string table)
@@ -471,7 +480,7 @@ namespace SambaPOSExt
         internal void RecordCreationUncertainDurably(IEnumerable<string> orderIds, string ticketId)
         {
             foreach (string id in orderIds ?? Enumerable.Empty<string>())
-                SyncSafety.AtomicWriteLines(path + ".creation-uncertain", SyncSafety.ReadLines(path + ".creation-uncertain").Concat(new[] { (id ?? string.Empty).Trim() + "|" + (ticketId ?? string.Empty).Trim() }).Where(line => !string.IsNullOrWhiteSpace(line)).Distinct(StringComparer.Ordinal).Take(1000).ToArray());
+                SyncSafety.AtomicWriteLines(path + ".creation-uncertain", SyncSafety.ReadLines(path + ".creation-uncertain").Concat(new[] { (id ?? string.Empty).Trim() + "|" + (ticketId ?? string.Empty).Trim() }).Where(line => !string.IsNullOrWhiteSpace(line)).Distinct(StringComparer.Ordinal).Reverse().Take(1000).Reverse().ToArray());
         }
         internal bool CompletePrintedBatch(IEnumerable<string> orderIds)
         {

@@ -68,7 +68,7 @@ namespace SambaPOSExt
                 }
                 syncedOrders.Add(order._id ?? item.OrderId);
 
-                if (order.bill != null && decimal.TryParse(order.bill.tip, out decimal orderTips))
+                if (order.bill != null && decimal.TryParse(order.bill.tip, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal orderTips))
                     totalTips += orderTips;
                 if (order.bill != null && order.bill.fees != null)
                 {
@@ -203,8 +203,8 @@ namespace SambaPOSExt
                 decimal parsedPrice;
                 decimal parsedQty;
                 if (!validPrice || !validQty ||
-                    !decimal.TryParse(price, out parsedPrice) ||
-                    !decimal.TryParse(qty, out parsedQty) || parsedQty <= 0)
+                    !decimal.TryParse(price, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedPrice) ||
+                    !decimal.TryParse(qty, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedQty) || parsedQty <= 0)
                 {
                     failure = "dish-price-or-quantity-invalid:" + dish.name;
                     return false;

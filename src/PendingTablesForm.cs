@@ -155,7 +155,7 @@ namespace SambaPOSExt
                 groupsView.Items.Clear(); DateTime now = DateTime.UtcNow;
                 foreach (DineInQueueGroup group in groups)
                 {
-                    TimeSpan due = group.LastCreatedUtc.AddSeconds(window).Subtract(now); string countdown = due.TotalSeconds <= 0 ? "Due now" : due.ToString("mm\\:ss");
+                    TimeSpan due = group.LastCreatedUtc.AddSeconds(window).Subtract(now); string countdown = due.TotalSeconds <= 0 ? "Due now" : due.TotalHours >= 1 ? (int)due.TotalHours + due.ToString("\\:mm\\:ss") : due.ToString("mm\\:ss");
                     bool uncertain = group.Items.Any(item => item.Status == DineInQueueStatus.CreationUncertain);
                     bool attention = group.Items.Any(item => item.Status == DineInQueueStatus.NeedsAttention);
                     bool ambiguous = group.Items.Any(item => item.Status == DineInQueueStatus.Ambiguous);

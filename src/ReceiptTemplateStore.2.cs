@@ -142,7 +142,7 @@ namespace SambaPOSExt
             {
                 Directory.CreateDirectory(directory);
                 File.WriteAllText(temporary, source, new UTF8Encoding(false));
-                using (var stream = File.Open(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var stream = File.Open(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
                     stream.Flush(true);
                 if (File.Exists(path))
                 {

@@ -143,7 +143,7 @@ namespace SambaPOSExt
             catch (Exception exception)
             {
                 System.Windows.Forms.MessageBox.Show(this, "Template could not be loaded: " + exception.Message, "Template load failed", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                sourceBox.Text = originalSource ?? ReceiptTemplateStore.DefaultTemplate(kind);
+                sourceBox.Text = ReceiptTemplateStore.DefaultTemplate(kind);
             }
         }
 

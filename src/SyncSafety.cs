@@ -34,7 +34,7 @@ namespace SambaPOSExt
         {
             string temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
             File.WriteAllText(temporary, text, new UTF8Encoding(false));
-            using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
                 stream.Flush(true);
             if (File.Exists(path)) File.Replace(temporary, path, backupPath, true);
             else File.Move(temporary, path);

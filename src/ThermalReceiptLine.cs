@@ -104,7 +104,7 @@ public sealed class ThermalReceiptLine
             }
 
             OrderClass representative = orders[0];
-            DateTime createdAt = DateTime.UtcNow;
+            DateTime createdAt = DateTime.Now;
             try
             {
                 DateTimeOffset offset = DateTimeOffset.FromUnixTimeMilliseconds(representative.created);

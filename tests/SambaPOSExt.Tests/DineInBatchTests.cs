@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using StandIns;
 using Xunit;
@@ -49,6 +51,31 @@ namespace SambaPOSExt.Tests
                 Assert.Equal(new[] { "dinein-a", "dinein-b" }, Queue(form).SnapshotState().History.Select(item => item.OrderId).OrderBy(id => id));
                 ProgramFixture.WaitForJobAfter("Kitchen", kitchen);
                 ProgramFixture.WaitForJobAfter("Receipt", receipt);
+            }
+        }
+
+        [Fact]
+        public void FractionalPricesAndTipsKeepTheirValueOnACommaDecimalTerminal()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            using (StandInServer server = ProgramFixture.Start("Table 1"))
+            using (var form = new FormMain(true))
+            {
+                var order = CloudSyncTests.Order("dinein-f", "dine_in", "Table 1", "{name:'Soup',qty:'1',price:'6.5'}");
+                order["bill"]["tip"] = "1.5";
+                Assert.True(Queue(form).Enqueue(new DineInQueueItem { OrderId = "dinein-f", RequestedTable = "Table 1", Status = DineInQueueStatus.Pending, OrderPayload = order }));
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    form.ProcessDineInQueue(true, "dinein-f");
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+                StandInTicket ticket = server.Tickets.Single();
+                Assert.Equal(6.5m, ticket.Orders.Single().Price);
+                Assert.Equal(1.5m, ticket.Calculations["Tip"]);
             }
         }
 

@@ -46,6 +46,17 @@ namespace SambaPOSExt.Tests
         }
 
         [Fact]
+        public void AnUncertainOrderRecordedWhenTheUncertainFileIsFullIsFlaggedAfterRestart()
+        {
+            string path = Path.Combine(folder, "dinein-queue.json");
+            var store = new DineInQueueStore(path);
+            Assert.True(store.Enqueue(Item("order-4")));
+            File.WriteAllLines(path + ".creation-uncertain", Enumerable.Range(0, 1000).Select(index => "old-" + index + "|1"));
+            store.RecordCreationUncertainDurably(new[] { "order-4" }, "9");
+            Assert.Equal(DineInQueueStatus.CreationUncertain, new DineInQueueStore(path).SnapshotPending().Single().Status);
+        }
+
+        [Fact]
         public void ClearingTheHistoryLetsAProcessedOrderBeQueuedAgain()
         {
             var store = new DineInQueueStore(Path.Combine(folder, "dinein-queue.json"));
