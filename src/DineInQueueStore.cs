@@ -307,16 +307,16 @@ namespace SambaPOSExt
                 {
                     JArray dishes = candidate.OrderPayload == null ? null : candidate.OrderPayload["dishes"] as JArray;
                     if (dishes == null) continue;
-                    int local = 0;
+                    int changedInOrder = 0;
                     foreach (JToken dish in dishes)
                     {
                         if (!string.Equals(Convert.ToString(dish["name"]).Trim(), original, StringComparison.OrdinalIgnoreCase)) continue;
                         if (string.IsNullOrWhiteSpace(Convert.ToString(dish["unsync_food_name"]))) dish["unsync_food_name"] = original;
                         dish["name"] = replacementTrimmed;
                         changed++;
-                        local++;
+                        changedInOrder++;
                     }
-                    if (local > 0) candidate.FailureReason = "Temporary food-name edit applied for this error batch; press Process / Retry Now.";
+                    if (changedInOrder > 0) candidate.FailureReason = "Temporary food-name edit applied for this error batch; press Process / Retry Now.";
                 }
                 if (changed > 0) SaveLocked();
                 return changed;

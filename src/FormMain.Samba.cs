@@ -28,7 +28,7 @@ namespace SambaPOSExt
                 return new SambaRequestResult(SambaRequestOutcome.Failed, null, "No SambaPOS token.");
             try
             {
-                using (var client = new GraphQLHttpClient(LoadRegitry("CloudSync", "1.0", "SambaPOS URL").TrimEnd('/') + "/api/graphql", new NewtonsoftJsonSerializer()))
+                using (var client = new GraphQLHttpClient(LoadRegistry("CloudSync", "1.0", "SambaPOS URL").TrimEnd('/') + "/api/graphql", new NewtonsoftJsonSerializer()))
                 {
                     client.HttpClient.Timeout = TimeSpan.FromSeconds(30);
                     client.HttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -27,7 +27,7 @@ namespace SambaPOSExt
             { "Cloud Orders URL", "http://localhost:9100/orders" }
         };
 
-        internal string LoadRegitry(string company, string version, string name)
+        internal string LoadRegistry(string company, string version, string name)
         {
             string value = string.Empty;
             try
@@ -43,7 +43,7 @@ namespace SambaPOSExt
             return string.IsNullOrWhiteSpace(value) && SettingDefaults.TryGetValue(name, out fallback) ? fallback : value;
         }
 
-        internal void SaveRegitry(string company, string version, string name, string value)
+        internal void SaveRegistry(string company, string version, string name, string value)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\" + company + "\\" + version))
                 key.SetValue(name, value ?? string.Empty);
@@ -98,15 +98,15 @@ namespace SambaPOSExt
         // The password grant of the SambaPOS Messaging Server; empty when it can't be had.
         internal string GetToken()
         {
-            string url = LoadRegitry("CloudSync", "1.0", "SambaPOS URL");
+            string url = LoadRegistry("CloudSync", "1.0", "SambaPOS URL");
             try
             {
                 var client = new RestClient(url) { Timeout = 5000 };
                 var request = new RestRequest("Token", Method.POST);
                 request.AddParameter("grant_type", "password");
-                request.AddParameter("username", LoadRegitry("CloudSync", "1.0", "Username"));
-                request.AddParameter("password", LoadRegitry("CloudSync", "1.0", "Password"));
-                request.AddParameter("client_id", LoadRegitry("CloudSync", "1.0", "Client ID"));
+                request.AddParameter("username", LoadRegistry("CloudSync", "1.0", "Username"));
+                request.AddParameter("password", LoadRegistry("CloudSync", "1.0", "Password"));
+                request.AddParameter("client_id", LoadRegistry("CloudSync", "1.0", "Client ID"));
                 IRestResponse response = client.Execute(request);
                 string token = response.IsSuccessful ? Convert.ToString(JObject.Parse(response.Content)["access_token"]) : string.Empty;
                 if (!string.IsNullOrWhiteSpace(token))
@@ -134,21 +134,21 @@ namespace SambaPOSExt
             {
                 string suffix = index == 0 ? string.Empty : " " + (index + 1);
                 printerBoxes[index].Items.AddRange(printers);
-                printerBoxes[index].Text = WindowsPrinterOrDefault(LoadRegitry("CloudSync", "1.0", "Printer Job" + suffix), DefaultWindowsPrinter(index == 0 ? 1 : 2));
-                copyBoxes[index].Text = MainSettingOrDefault(LoadRegitry("CloudSync", "1.0", "Copy Print" + suffix), "1");
+                printerBoxes[index].Text = WindowsPrinterOrDefault(LoadRegistry("CloudSync", "1.0", "Printer Job" + suffix), DefaultWindowsPrinter(index == 0 ? 1 : 2));
+                copyBoxes[index].Text = MainSettingOrDefault(LoadRegistry("CloudSync", "1.0", "Copy Print" + suffix), "1");
                 bool autoPrint;
-                autoPrintBoxes[index].Checked = bool.TryParse(LoadRegitry("CloudSync", "1.0", "Auto Print" + suffix), out autoPrint) ? autoPrint : index < 2;
+                autoPrintBoxes[index].Checked = bool.TryParse(LoadRegistry("CloudSync", "1.0", "Auto Print" + suffix), out autoPrint) ? autoPrint : index < 2;
             }
             bool disablePrintOnTable;
-            checkBoxPrinntTable.Checked = bool.TryParse(LoadRegitry("CloudSync", "1.0", "Disable Print on Table"), out disablePrintOnTable) && disablePrintOnTable;
-            comboBoxPickupPrepringTime.Text = MainSettingOrDefault(LoadRegitry("CloudSync", "1.0", "Pickup Preparing Time"), "20");
-            comboBoxDeliveryPrepringTime.Text = MainSettingOrDefault(LoadRegitry("CloudSync", "1.0", "Delivery Preparing Time"), "20");
-            comboBoxMaxQueue.Text = MainSettingOrDefault(LoadRegitry("CloudSync", "1.0", "Max Processing Item"), "20");
-            comboBoxMergeDuration.Text = MainSettingOrDefault(LoadRegitry("CloudSync", "1.0", "Merge Duration"), intMergeDuration.ToString(CultureInfo.InvariantCulture));
+            checkBoxPrinntTable.Checked = bool.TryParse(LoadRegistry("CloudSync", "1.0", "Disable Print on Table"), out disablePrintOnTable) && disablePrintOnTable;
+            comboBoxPickupPrepringTime.Text = MainSettingOrDefault(LoadRegistry("CloudSync", "1.0", "Pickup Preparing Time"), "20");
+            comboBoxDeliveryPrepringTime.Text = MainSettingOrDefault(LoadRegistry("CloudSync", "1.0", "Delivery Preparing Time"), "20");
+            comboBoxMaxQueue.Text = MainSettingOrDefault(LoadRegistry("CloudSync", "1.0", "Max Processing Item"), "20");
+            comboBoxMergeDuration.Text = MainSettingOrDefault(LoadRegistry("CloudSync", "1.0", "Merge Duration"), intMergeDuration.ToString(CultureInfo.InvariantCulture));
             int minutes;
             if (int.TryParse(comboBoxMergeDuration.Text, out minutes) && minutes > 0)
                 dineInBatchWindowSeconds = minutes * 60;
-            dineInSeparateTablePrinter = !string.IsNullOrWhiteSpace(LoadRegitry("CloudSync", "1.0", "Table Auto Print 1"));
+            dineInSeparateTablePrinter = !string.IsNullOrWhiteSpace(LoadRegistry("CloudSync", "1.0", "Table Auto Print 1"));
             mainSaveButton.Visible = false;
         }
 

@@ -13,11 +13,11 @@ namespace SambaPOSExt
             int[] copies = new int[2];
             for (int index = 1; index <= 2; index++)
             {
-                if (!bool.TryParse(LoadRegitry("CloudSync", "1.0", "Table Auto Print " + index), out enabled[index - 1]))
+                if (!bool.TryParse(LoadRegistry("CloudSync", "1.0", "Table Auto Print " + index), out enabled[index - 1]))
                     enabled[index - 1] = index == 1;
-                string printer = LoadRegitry("CloudSync", "1.0", "Table Printer Job " + index);
+                string printer = LoadRegistry("CloudSync", "1.0", "Table Printer Job " + index);
                 jobs[index - 1] = WindowsPrinterOrDefault(string.IsNullOrWhiteSpace(printer) ? (index == 1 ? comboBoxPrinter1.Text : comboBoxPrinter2.Text) : printer, DefaultWindowsPrinter(index));
-                if (!int.TryParse(LoadRegitry("CloudSync", "1.0", "Table Copy Print " + index), out copies[index - 1]))
+                if (!int.TryParse(LoadRegistry("CloudSync", "1.0", "Table Copy Print " + index), out copies[index - 1]))
                     copies[index - 1] = 1;
             }
             using (var form = new MergePrintSettingsForm(InstalledPrinters(), enabled, jobs, copies))
@@ -25,9 +25,9 @@ namespace SambaPOSExt
                 if (form.ShowDialog(this) != DialogResult.OK) return;
                 for (int index = 1; index <= 2; index++)
                 {
-                    SaveRegitry("CloudSync", "1.0", "Table Auto Print " + index, form.EnabledPrinters[index - 1].ToString());
-                    SaveRegitry("CloudSync", "1.0", "Table Printer Job " + index, form.PrinterJobs[index - 1]);
-                    SaveRegitry("CloudSync", "1.0", "Table Copy Print " + index, form.Copies[index - 1].ToString());
+                    SaveRegistry("CloudSync", "1.0", "Table Auto Print " + index, form.EnabledPrinters[index - 1].ToString());
+                    SaveRegistry("CloudSync", "1.0", "Table Printer Job " + index, form.PrinterJobs[index - 1]);
+                    SaveRegistry("CloudSync", "1.0", "Table Copy Print " + index, form.Copies[index - 1].ToString());
                 }
                 dineInSeparateTablePrinter = true;
                 Logger("Dine-in printer setup saved.");
@@ -50,9 +50,9 @@ namespace SambaPOSExt
                     autoPrintBoxes[index].Checked = form.EnabledPrinters[index];
                     printerBoxes[index].Text = form.PrinterJobs[index];
                     copyBoxes[index].Text = form.Copies[index].ToString();
-                    SaveRegitry("CloudSync", "1.0", "Printer Job" + suffix, WindowsPrinterOrDefault(printerBoxes[index].Text, DefaultWindowsPrinter(index == 0 ? 1 : 2)));
-                    SaveRegitry("CloudSync", "1.0", "Copy Print" + suffix, MainSettingOrDefault(copyBoxes[index].Text, "1"));
-                    SaveRegitry("CloudSync", "1.0", "Auto Print" + suffix, autoPrintBoxes[index].Checked.ToString());
+                    SaveRegistry("CloudSync", "1.0", "Printer Job" + suffix, WindowsPrinterOrDefault(printerBoxes[index].Text, DefaultWindowsPrinter(index == 0 ? 1 : 2)));
+                    SaveRegistry("CloudSync", "1.0", "Copy Print" + suffix, MainSettingOrDefault(copyBoxes[index].Text, "1"));
+                    SaveRegistry("CloudSync", "1.0", "Auto Print" + suffix, autoPrintBoxes[index].Checked.ToString());
                 }
                 Logger("Pickup / delivery printer setup saved.");
             }

@@ -32,7 +32,7 @@ namespace SambaPOSExt
         // The argument says whether the downloaded orders are synced.
         private void BWCloudDownload_DoWork(object sender, DoWorkEventArgs e)
         {
-            var client = new RestClient(LoadRegitry("CloudSync", "1.0", "Cloud Orders URL")) { Timeout = 15000 };
+            var client = new RestClient(LoadRegistry("CloudSync", "1.0", "Cloud Orders URL")) { Timeout = 15000 };
             IRestResponse response = client.Execute(new RestRequest(Method.GET));
             if (!response.IsSuccessful)
                 throw new InvalidOperationException(string.IsNullOrWhiteSpace(response.ErrorMessage) ? (int)response.StatusCode + " " + response.StatusDescription : response.ErrorMessage);
@@ -174,10 +174,10 @@ namespace SambaPOSExt
             string note = RequestLabelFormatter.Clean(order.notes);
             string service = order.config == null ? string.Empty : order.config.service;
             string ticket = commandTicket
-                .Replace("[TICKET]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Ticket Type")))
-                .Replace("[DEPARTMENT]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Department")))
-                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Username")))
-                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Terminal")))
+                .Replace("[TICKET]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Ticket Type")))
+                .Replace("[DEPARTMENT]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Department")))
+                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Username")))
+                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Terminal")))
                 .Replace("[ENTITIES]", "Customers")
                 .Replace("[CUSTOMER]", SyncSafety.EscapeGraphQlString(customer))
                 .Replace("[PAYMENT]", order.payment != null && (string.Equals(order.payment.status, "success", StringComparison.OrdinalIgnoreCase) || string.Equals(order.payment.status, "paid", StringComparison.OrdinalIgnoreCase)) ? "Paid" : "Unpaid")

@@ -95,10 +95,10 @@ namespace SambaPOSExt
                 return false;
             }
 
-            string dineInDepartment = LoadRegitry("CloudSync", "1.0", "Merge Department");
+            string dineInDepartment = LoadRegistry("CloudSync", "1.0", "Merge Department");
             if (string.IsNullOrWhiteSpace(dineInDepartment))
                 dineInDepartment = "D I N E I N";
-            string dineInTicketType = LoadRegitry("CloudSync", "1.0", "Merge Ticket Type");
+            string dineInTicketType = LoadRegistry("CloudSync", "1.0", "Merge Ticket Type");
             if (string.IsNullOrWhiteSpace(dineInTicketType))
                 dineInTicketType = "Dinein";
 
@@ -116,8 +116,8 @@ namespace SambaPOSExt
             graphTicket = ticketTemplate
                 .Replace("[TICKET]", SyncSafety.EscapeGraphQlString(dineInTicketType))
                 .Replace("[DEPARTMENT]", SyncSafety.EscapeGraphQlString(dineInDepartment))
-                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Username")))
-                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Terminal")))
+                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Username")))
+                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Terminal")))
                 .Replace("[TABLE]", SyncSafety.EscapeGraphQlString(tableName))
                 .Replace("[ORDERS]", string.Join(",", graphOrders))
                 .Replace("[CALCULATIONS]", SyncSafety.DineInCalculations(
@@ -125,8 +125,8 @@ namespace SambaPOSExt
             compatibilityTicket = ticketTemplate
                 .Replace("[TICKET]", SyncSafety.EscapeGraphQlString(dineInTicketType))
                 .Replace("[DEPARTMENT]", SyncSafety.EscapeGraphQlString(dineInDepartment))
-                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Username")))
-                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegitry("CloudSync", "1.0", "Terminal")))
+                .Replace("[USER]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Username")))
+                .Replace("[TERMINAL]", SyncSafety.EscapeGraphQlString(LoadRegistry("CloudSync", "1.0", "Terminal")))
                 .Replace("[TABLE]", SyncSafety.EscapeGraphQlString(tableName))
                 .Replace("[ORDERS]", string.Join(",", compatibilityOrders))
                 .Replace("[CALCULATIONS]", SyncSafety.DineInCalculations(
@@ -356,10 +356,10 @@ namespace SambaPOSExt
                 {
                     bool enabled;
                     if (!bool.TryParse(
-                        LoadRegitry("CloudSync", "1.0", "Table Auto Print " + index),
+                        LoadRegistry("CloudSync", "1.0", "Table Auto Print " + index),
                         out enabled))
                         enabled = index == 1;
-                    string selectedPrinter = LoadRegitry(
+                    string selectedPrinter = LoadRegistry(
                         "CloudSync", "1.0", "Table Printer Job " + index);
                     if (string.IsNullOrWhiteSpace(selectedPrinter))
                         selectedPrinter = index == 1 ? comboBoxPrinter1.Text : comboBoxPrinter2.Text;
@@ -368,7 +368,7 @@ namespace SambaPOSExt
                         DefaultWindowsPrinter(index));
                     int copies;
                     if (!int.TryParse(
-                        LoadRegitry("CloudSync", "1.0", "Table Copy Print " + index),
+                        LoadRegistry("CloudSync", "1.0", "Table Copy Print " + index),
                         out copies))
                         copies = 1;
                     if (enabled && !string.IsNullOrWhiteSpace(selectedPrinter))
@@ -550,16 +550,16 @@ namespace SambaPOSExt
             if (!SyncSafety.TryNormalizePositiveIntegerId(ticketId, out normalizedTicketId))
                 return false;
 
-            string terminalUser = LoadRegitry("CloudSync", "1.0", "Username");
+            string terminalUser = LoadRegistry("CloudSync", "1.0", "Username");
             if (string.IsNullOrWhiteSpace(terminalUser))
                 terminalUser = "Administrator";
-            string terminalName = LoadRegitry("CloudSync", "1.0", "Terminal");
+            string terminalName = LoadRegistry("CloudSync", "1.0", "Terminal");
             if (string.IsNullOrWhiteSpace(terminalName))
                 terminalName = "Server";
-            string dineInTicketType = LoadRegitry("CloudSync", "1.0", "Merge Ticket Type");
+            string dineInTicketType = LoadRegistry("CloudSync", "1.0", "Merge Ticket Type");
             if (string.IsNullOrWhiteSpace(dineInTicketType))
                 dineInTicketType = "Dinein";
-            string dineInDepartment = LoadRegitry("CloudSync", "1.0", "Merge Department");
+            string dineInDepartment = LoadRegistry("CloudSync", "1.0", "Merge Department");
             if (string.IsNullOrWhiteSpace(dineInDepartment))
                 dineInDepartment = "D I N E I N";
 

@@ -175,7 +175,7 @@ private Button reprintButton;
 
         public string Token { get; set; }
         private List<OrderClass> CloudOrders;
-        private int intServiceChek = 0;
+        private int intServiceCheck = 0;
         private string syncMarkerToken = null;
         private const string SAMBASERVICE = "SambaPOS-MessagingServer";
         private int countMergeDuration = 0;
@@ -466,12 +466,12 @@ private void InitializeStartupSyncDelay()
 private string WindowsPrinterOrDefault(string value, string fallback)
         {
             if (string.IsNullOrWhiteSpace(value)) return fallback;
-            string x = value.Trim();
-            if (x.IndexOf("print job", StringComparison.OrdinalIgnoreCase) >= 0
-                || x.IndexOf("re-print orders", StringComparison.OrdinalIgnoreCase) >= 0
-                || x.IndexOf("cloud print", StringComparison.OrdinalIgnoreCase) >= 0)
+            string printer = value.Trim();
+            if (printer.IndexOf("print job", StringComparison.OrdinalIgnoreCase) >= 0
+                || printer.IndexOf("re-print orders", StringComparison.OrdinalIgnoreCase) >= 0
+                || printer.IndexOf("cloud print", StringComparison.OrdinalIgnoreCase) >= 0)
                 return fallback;
-            return x;
+            return printer;
         }
 
         private string DefaultWindowsPrinter(int index)
@@ -483,26 +483,26 @@ private string WindowsPrinterOrDefault(string value, string fallback)
         {
             try
             {
-                SaveRegitry("CloudSync", "1.0", "Printer Job", WindowsPrinterOrDefault(comboBoxPrinter1.Text, DefaultWindowsPrinter(1)));
-                SaveRegitry("CloudSync", "1.0", "Copy Print", MainSettingOrDefault(textBoxPrint1.Text, "1"));
-                SaveRegitry("CloudSync", "1.0", "Auto Print", checkBoxAutoPrint1.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Printer Job 2", WindowsPrinterOrDefault(comboBoxPrinter2.Text, DefaultWindowsPrinter(2)));
-                SaveRegitry("CloudSync", "1.0", "Copy Print 2", MainSettingOrDefault(textBoxPrint2.Text, "1"));
-                SaveRegitry("CloudSync", "1.0", "Auto Print 2", checkBoxAutoPrint2.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Table Printer Job 1", WindowsPrinterOrDefault(comboBoxPrinter1.Text, DefaultWindowsPrinter(1)));
-                SaveRegitry("CloudSync", "1.0", "Table Copy Print 1", MainSettingOrDefault(textBoxPrint1.Text, "1"));
-                SaveRegitry("CloudSync", "1.0", "Table Auto Print 1", checkBoxAutoPrint1.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Table Printer Job 2", WindowsPrinterOrDefault(comboBoxPrinter2.Text, DefaultWindowsPrinter(2)));
-                SaveRegitry("CloudSync", "1.0", "Table Copy Print 2", MainSettingOrDefault(textBoxPrint2.Text, "1"));
-                SaveRegitry("CloudSync", "1.0", "Table Auto Print 2", checkBoxAutoPrint2.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Printer Job 3", WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(2)));
-                SaveRegitry("CloudSync", "1.0", "Copy Print 3", MainSettingOrDefault(textBoxPrint3.Text, "1"));
-                SaveRegitry("CloudSync", "1.0", "Auto Print 3", checkBoxAutoPrint3.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Disable Print on Table", checkBoxPrinntTable.Checked.ToString());
-                SaveRegitry("CloudSync", "1.0", "Pickup Preparing Time", MainSettingOrDefault(comboBoxPickupPrepringTime.Text, "20"));
-                SaveRegitry("CloudSync", "1.0", "Delivery Preparing Time", MainSettingOrDefault(comboBoxDeliveryPrepringTime.Text, "20"));
-                SaveRegitry("CloudSync", "1.0", "Max Processing Item", MainSettingOrDefault(comboBoxMaxQueue.Text, "20"));
-                SaveRegitry("CloudSync", "1.0", "Merge Duration", MainSettingOrDefault(comboBoxMergeDuration.Text, "10"));
+                SaveRegistry("CloudSync", "1.0", "Printer Job", WindowsPrinterOrDefault(comboBoxPrinter1.Text, DefaultWindowsPrinter(1)));
+                SaveRegistry("CloudSync", "1.0", "Copy Print", MainSettingOrDefault(textBoxPrint1.Text, "1"));
+                SaveRegistry("CloudSync", "1.0", "Auto Print", checkBoxAutoPrint1.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Printer Job 2", WindowsPrinterOrDefault(comboBoxPrinter2.Text, DefaultWindowsPrinter(2)));
+                SaveRegistry("CloudSync", "1.0", "Copy Print 2", MainSettingOrDefault(textBoxPrint2.Text, "1"));
+                SaveRegistry("CloudSync", "1.0", "Auto Print 2", checkBoxAutoPrint2.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Table Printer Job 1", WindowsPrinterOrDefault(comboBoxPrinter1.Text, DefaultWindowsPrinter(1)));
+                SaveRegistry("CloudSync", "1.0", "Table Copy Print 1", MainSettingOrDefault(textBoxPrint1.Text, "1"));
+                SaveRegistry("CloudSync", "1.0", "Table Auto Print 1", checkBoxAutoPrint1.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Table Printer Job 2", WindowsPrinterOrDefault(comboBoxPrinter2.Text, DefaultWindowsPrinter(2)));
+                SaveRegistry("CloudSync", "1.0", "Table Copy Print 2", MainSettingOrDefault(textBoxPrint2.Text, "1"));
+                SaveRegistry("CloudSync", "1.0", "Table Auto Print 2", checkBoxAutoPrint2.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Printer Job 3", WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(2)));
+                SaveRegistry("CloudSync", "1.0", "Copy Print 3", MainSettingOrDefault(textBoxPrint3.Text, "1"));
+                SaveRegistry("CloudSync", "1.0", "Auto Print 3", checkBoxAutoPrint3.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Disable Print on Table", checkBoxPrinntTable.Checked.ToString());
+                SaveRegistry("CloudSync", "1.0", "Pickup Preparing Time", MainSettingOrDefault(comboBoxPickupPrepringTime.Text, "20"));
+                SaveRegistry("CloudSync", "1.0", "Delivery Preparing Time", MainSettingOrDefault(comboBoxDeliveryPrepringTime.Text, "20"));
+                SaveRegistry("CloudSync", "1.0", "Max Processing Item", MainSettingOrDefault(comboBoxMaxQueue.Text, "20"));
+                SaveRegistry("CloudSync", "1.0", "Merge Duration", MainSettingOrDefault(comboBoxMergeDuration.Text, "10"));
                 Logger("Main settings saved.");
                 MessageBox.Show(this, "Settings saved successfully.", "Save", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

@@ -155,7 +155,7 @@ namespace SambaPOSExt
                 groupsView.Items.Clear(); DateTime now = DateTime.UtcNow;
                 foreach (DineInQueueGroup group in groups)
                 {
-                    TimeSpan due = group.LastCreatedUtc.AddSeconds(window).Subtract(now); string countdown = due.TotalSeconds <= 0 ? "Due now" : due.TotalHours >= 1 ? (int)due.TotalHours + due.ToString("\\:mm\\:ss") : due.ToString("mm\\:ss");
+                    TimeSpan due = group.LastCreatedUtc.AddSeconds(window).Subtract(now); string countdownText = due.TotalSeconds <= 0 ? "Due now" : due.TotalHours >= 1 ? (int)due.TotalHours + due.ToString("\\:mm\\:ss") : due.ToString("mm\\:ss");
                     bool uncertain = group.Items.Any(item => item.Status == DineInQueueStatus.CreationUncertain);
                     bool attention = group.Items.Any(item => item.Status == DineInQueueStatus.NeedsAttention);
                     bool ambiguous = group.Items.Any(item => item.Status == DineInQueueStatus.Ambiguous);
@@ -164,7 +164,7 @@ namespace SambaPOSExt
                         unmatched ? "Unmatched table" : group.Items.Any(item => item.Status == DineInQueueStatus.Held) ? "Held" : "Pending";
                     ListViewItem row = new ListViewItem(string.Empty);
                     row.SubItems.Add(group.TableName ?? "(unassigned)"); row.SubItems.Add(group.Items.Count.ToString());
-                    row.SubItems.Add(group.FirstCreatedUtc.ToLocalTime().ToString("dd-MM-yyyy HH:mm")); row.SubItems.Add(countdown); row.SubItems.Add(groupStatus);
+                    row.SubItems.Add(group.FirstCreatedUtc.ToLocalTime().ToString("dd-MM-yyyy HH:mm")); row.SubItems.Add(countdownText); row.SubItems.Add(groupStatus);
                     row.Tag = group.TableKey + "|" + group.FirstCreatedUtc.Ticks;
                     groupsView.Items.Add(row);
                 }

@@ -30,9 +30,9 @@ namespace SambaPOSExt
                 if (dishes.SelectedIndex < 0) return; string current = Convert.ToString(orderDishes[dishes.SelectedIndex]["name"]);
                 int match = replacement.FindStringExact(current); replacement.SelectedIndex = match; replacement.Focus();
             };
-            Panel placeholder = new Panel { Dock = DockStyle.Bottom, Height = 78, Padding = new Padding(10, 6, 10, 6) };
+            Panel replacementPanel = new Panel { Dock = DockStyle.Bottom, Height = 78, Padding = new Padding(10, 6, 10, 6) };
             Label label = new Label { Dock = DockStyle.Top, Height = 22, Text = "Exact SambaPOS product name:" };
-            replacement.Dock = DockStyle.Top; placeholder.Controls.Add(replacement); placeholder.Controls.Add(label);
+            replacement.Dock = DockStyle.Top; replacementPanel.Controls.Add(replacement); replacementPanel.Controls.Add(label);
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 5, 8, 5) };
             Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
             Button ok = new Button { Text = "Save Temporary Edit", DialogResult = DialogResult.OK, AutoSize = true };
@@ -42,7 +42,7 @@ namespace SambaPOSExt
                     MessageBox.Show(this, "Select a food line and choose a SambaPOS product.", "Food name required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             };
-            buttons.Controls.Add(cancel); buttons.Controls.Add(ok); Controls.Add(dishes); Controls.Add(placeholder); Controls.Add(buttons); Controls.Add(help);
+            buttons.Controls.Add(cancel); buttons.Controls.Add(ok); Controls.Add(dishes); Controls.Add(replacementPanel); Controls.Add(buttons); Controls.Add(help);
             AcceptButton = ok; CancelButton = cancel;
             if (dishes.Items.Count > 0) dishes.SelectedIndex = 0;
             UiStyle.Apply(this);

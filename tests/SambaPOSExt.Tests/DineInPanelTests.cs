@@ -89,7 +89,7 @@ namespace SambaPOSExt.Tests
             using (StandInServer server = ProgramFixture.Start())
             using (var form = new FormMain(true))
             {
-                form.SaveRegitry("CloudSync", "1.0", "Password", "secret");
+                form.SaveRegistry("CloudSync", "1.0", "Password", "secret");
                 DineInBatchTests.Enqueue(form, "dinein-z", "Table 1", Soup);
                 string zipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
                 ProgramFixture.Click(form, "exportDiagnosticsButton_Click", dialog =>

@@ -31,7 +31,7 @@ namespace SambaPOSExt.Tests
                 });
                 var jobs = (List<WindowsPrinterCopy>)ProgramFixture.Call(form, "DineInPrinterJobs");
                 Assert.Equal(new[] { "Kitchen:1:Kitchen", "Receipt:3:Receipt" }, jobs.Select(job => job.PrinterName + ":" + job.Copies + ":" + job.TemplateKind));
-                Assert.Equal("3", form.LoadRegitry("CloudSync", "1.0", "Table Copy Print 2"));
+                Assert.Equal("3", form.LoadRegistry("CloudSync", "1.0", "Table Copy Print 2"));
             }
         }
 
@@ -48,7 +48,7 @@ namespace SambaPOSExt.Tests
                     SetPrinter(dialog, 1, true, "Receipt", 2);
                     ProgramFixture.Find<Button>(dialog, "Save").PerformClick();
                 });
-                Assert.Equal("Receipt", form.LoadRegitry("CloudSync", "1.0", "Printer Job 2"));
+                Assert.Equal("Receipt", form.LoadRegistry("CloudSync", "1.0", "Printer Job 2"));
                 int printed = ProgramFixture.LastJob("Receipt");
                 ProgramFixture.Call(form, "PrintSyncedTicket", CloudSyncTests.Order("pickup-p", "pickup", string.Empty, "{name:'Soup',qty:'1',price:'6'}").ToObject<OrderClass>(), "7", null);
                 Assert.Contains("Synced ticket 7 Windows Printer outcome: Printed", ProgramFixture.Log());
@@ -68,7 +68,7 @@ namespace SambaPOSExt.Tests
                 ProgramFixture.Field<ComboBox>(form, "comboBoxMergeDuration").Text = "15";
                 Assert.True(save.Visible);
                 ProgramFixture.Answering(dialog => dialog.Close(), save.PerformClick);
-                Assert.Equal("15", form.LoadRegitry("CloudSync", "1.0", "Merge Duration"));
+                Assert.Equal("15", form.LoadRegistry("CloudSync", "1.0", "Merge Duration"));
             }
         }
 
