@@ -22,7 +22,7 @@ namespace SambaPOSExt
         {
             DineInQueueItem clone = (DineInQueueItem)MemberwiseClone();
             clone.OrderPayload = OrderPayload == null ? null : (JObject)OrderPayload.DeepClone();
-            clone.Print = Print == null ? null : (PrintRetryState)Print.Copy();
+            clone.Print = Print == null ? null : Print.Copy();
             return clone;
         }
     }

@@ -54,7 +54,7 @@ namespace SambaPOSExt
                 {
                     order = item.OrderPayload == null
                         ? null
-                        : ((JToken)item.OrderPayload).ToObject<OrderClass>();
+                        : item.OrderPayload.ToObject<OrderClass>();
                 }
                 catch (Exception ex)
                 {
@@ -324,7 +324,7 @@ namespace SambaPOSExt
                     ? "[]"
                     : "[" + string.Join(",", tags) + "]";
                 string noteText = string.Join("; ", notes);
-                string orderCommand = commandOrder
+                graphOrders.Add(commandOrder
                     .Replace("[QUANTITY]", qty)
                     .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
                     .Replace("[PORTIONS]", portion)
@@ -332,8 +332,7 @@ namespace SambaPOSExt
                     .Replace("[MENU]", "")
                     .Replace("[PRICE]", unitPrice)
                     .Replace("[NOTE]", SyncSafety.EscapeGraphQlString(noteText))
-                    .Replace("[SUBMITTED]", "Submitted");
-                graphOrders.Add(orderCommand);
+                    .Replace("[SUBMITTED]", "Submitted"));
                 compatibilityOrders.Add(commandOrder
                     .Replace("[QUANTITY]", qty)
                     .Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(resolvedProductName))
@@ -427,7 +426,7 @@ namespace SambaPOSExt
                     : group.Items ?? Enumerable.Empty<DineInQueueItem>())
                 {
                     if (item != null && item.OrderPayload != null)
-                        orders.Add(((JToken)item.OrderPayload).ToObject<OrderClass>());
+                        orders.Add(item.OrderPayload.ToObject<OrderClass>());
                 }
             }
             catch (Exception ex)

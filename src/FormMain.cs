@@ -1,4 +1,3 @@
-using System.Drawing;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

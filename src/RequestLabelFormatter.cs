@@ -183,8 +183,7 @@ namespace SambaPOSExt
         {
             ReceiptTemplateDefinition definition; string error;
             if (!ReceiptTemplateStore.TryParse(source, out definition, out error)) return;
-            var value = (decimal)definition.TypeSize;
-            typeSize.Value = Math.Max(typeSize.Minimum, Math.Min(typeSize.Maximum, value));
+            typeSize.Value = Math.Max(typeSize.Minimum, Math.Min(typeSize.Maximum, (decimal)definition.TypeSize));
             typeBold.Checked = definition.TypeBold;
         }
     }

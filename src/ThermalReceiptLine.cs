@@ -107,9 +107,7 @@ public sealed class ThermalReceiptLine
             DateTime createdAt = DateTime.Now;
             try
             {
-                DateTimeOffset offset = DateTimeOffset.FromUnixTimeMilliseconds(representative.created);
-                offset = offset.ToLocalTime();
-                createdAt = offset.DateTime;
+                createdAt = DateTimeOffset.FromUnixTimeMilliseconds(representative.created).ToLocalTime().DateTime;
             }
             catch
             {
