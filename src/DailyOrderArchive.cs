@@ -77,22 +77,18 @@ namespace SambaPOSExt
         private bool SaveLocked(out string error)
         {
             error = string.Empty;
-            string directory = Path.GetDirectoryName(path), temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
+            string directory = Path.GetDirectoryName(path);
             try
             {
                 Directory.CreateDirectory(directory);
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(new DailyOrderArchiveFile { Version = 1, Orders = entries });
                 if (System.Text.Encoding.UTF8.GetByteCount(json) > MaxBytes) { error = "Daily order archive reached its 16 MB safety limit."; return false; }
-                File.WriteAllText(temp, json, new System.Text.UTF8Encoding(false));
-                using (FileStream stream = File.Open(temp, FileMode.Open, FileAccess.Write, FileShare.Read)) stream.Flush(true);
-                if (File.Exists(path)) { string backup = path + ".previous"; File.Replace(temp, path, backup, true); if (File.Exists(backup)) File.Delete(backup); }
-                else File.Move(temp, path);
+                SyncSafety.AtomicWriteText(path, json, null);
                 return true;
             }
             catch (Exception ex)
             {
                 error = "Daily order archive could not be saved: " + ex.Message;
-                try { if (File.Exists(temp)) File.Delete(temp); } catch { }
                 return false;
             }
         }

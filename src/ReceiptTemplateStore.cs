@@ -137,26 +137,15 @@ namespace SambaPOSExt
             ReceiptTemplateDefinition ignored;
             if (!TryParse(source, out ignored, out error)) return false;
             var directory = Path.GetDirectoryName(path);
-            var temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
             try
             {
                 Directory.CreateDirectory(directory);
-                File.WriteAllText(temporary, source, new UTF8Encoding(false));
-                using (var stream = File.Open(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
-                    stream.Flush(true);
-                if (File.Exists(path))
-                {
-                    var backup = path + ".previous";
-                    File.Replace(temporary, path, backup, true);
-                    if (File.Exists(backup)) File.Delete(backup);
-                }
-                else File.Move(temporary, path);
+                SyncSafety.AtomicWriteText(path, source, null);
                 return true;
             }
             catch (Exception exception)
             {
                 error = "Template was not saved: " + exception.Message;
-                try { if (File.Exists(temporary)) File.Delete(temporary); } catch { }
                 return false;
             }
         }

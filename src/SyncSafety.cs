@@ -30,14 +30,23 @@ namespace SambaPOSExt
         }
 
         // Writes a temporary file flushed to disk, then swaps it in; the replaced file is kept at backupPath when one is named.
+        // A failed write removes its temporary file and rethrows.
         internal static void AtomicWriteText(string path, string text, string backupPath)
         {
             string temporary = path + ".tmp-" + Guid.NewGuid().ToString("N");
-            File.WriteAllText(temporary, text, new UTF8Encoding(false));
-            using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
-                stream.Flush(true);
-            if (File.Exists(path)) File.Replace(temporary, path, backupPath, true);
-            else File.Move(temporary, path);
+            try
+            {
+                File.WriteAllText(temporary, text, new UTF8Encoding(false));
+                using (FileStream stream = File.Open(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
+                    stream.Flush(true);
+                if (File.Exists(path)) File.Replace(temporary, path, backupPath, true);
+                else File.Move(temporary, path);
+            }
+            catch
+            {
+                try { if (File.Exists(temporary)) File.Delete(temporary); } catch { }
+                throw;
+            }
         }
 
         internal static string EscapeGraphQlString(string value)
