@@ -125,7 +125,7 @@ namespace SambaPOSExt
             destination = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 }; destination.Items.AddRange(new object[] { "Receipt", "Kitchen", "Both" }); destination.SelectedIndex = 0;
             copies = new NumericUpDown { Minimum = 1, Maximum = 20, Value = 1, Width = 60 };
             Button print = new Button { Text = "Print Reprint", Width = 120 }, cancel = new Button { Text = "Cancel", Width = 90, DialogResult = DialogResult.Cancel };
-            print.Click += new EventHandler(Print_Click);
+            print.Click += Print_Click;
             FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(8), FlowDirection = FlowDirection.RightToLeft };
             panel.Controls.Add(cancel); panel.Controls.Add(print); panel.Controls.Add(new Label { Text = "Copies", AutoSize = true, Padding = new Padding(8, 6, 0, 0) }); panel.Controls.Add(copies); panel.Controls.Add(new Label { Text = "Destination", AutoSize = true, Padding = new Padding(8, 6, 0, 0) }); panel.Controls.Add(destination);
             Controls.Add(orders); Controls.Add(panel); CancelButton = cancel; UiStyle.Apply(this);
