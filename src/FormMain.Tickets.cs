@@ -43,7 +43,7 @@ namespace SambaPOSExt
             var compatibilityOrders = new List<string>();
             var syncedOrders = new List<string>();
             var portionOptions = LoadPortionOptions();
-            var canonicalQuantityOptions =
+            var skipKeywords =
                 RequestLabelFormatter.LoadConfiguredKeywords();
             decimal totalTips = 0;
             decimal fees = 0;
@@ -79,7 +79,7 @@ namespace SambaPOSExt
                     }
                 }
 
-                if (!AppendDishOrders(token, order, sambaProducts, portionOptions, canonicalQuantityOptions, graphOrders, compatibilityOrders, out failure))
+                if (!AppendDishOrders(token, order, sambaProducts, portionOptions, skipKeywords, graphOrders, compatibilityOrders, out failure))
                     return false;
             }
             if (graphOrders.Count == 0)
@@ -146,7 +146,7 @@ namespace SambaPOSExt
 
         // The order lines of one cloud order: each dish resolved or created in SambaPOS, priced, with its options as Food Note tags.
         private bool AppendDishOrders(string token, OrderClass order, JToken sambaProducts, HashSet<string> portionOptions,
-            IReadOnlyList<string> canonicalQuantityOptions, List<string> graphOrders, List<string> compatibilityOrders, out string failure)
+            IReadOnlyList<string> skipKeywords, List<string> graphOrders, List<string> compatibilityOrders, out string failure)
         {
             failure = string.Empty;
             foreach (DishClass dish in order.dishes)
@@ -309,7 +309,7 @@ namespace SambaPOSExt
                             string presentedOption = RequestLabelFormatter.RequestValue(
                                 optionSet.name,
                                 cleanOption,
-                                canonicalQuantityOptions);
+                                skipKeywords);
                             tags.Add("{tagName:\"Food Note\",tag:\"" +
                                 SyncSafety.EscapeGraphQlString(presentedOption) + "\"}");
                             notes.Add(presentedOption +

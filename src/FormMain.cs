@@ -169,7 +169,7 @@ private Button reprintButton;
         static extern bool DeleteMenu(int hMenu, int uPosition, int uFlags);
 
         private System.Timers.Timer timer;
-        private int s_SystemMenuHandle = 0;
+        private int systemMenuHandle = 0;
         private bool poolMerge = false;
 
         public string Token { get; set; }
@@ -192,7 +192,7 @@ private Button reprintButton;
         string commandEntity = @"mutation m{     addEntity(entity:{     entityType: ""Customers"", name: ""[NAME]"",customData:[ { name: ""Phone"",value: ""[PHONE]""}, { name: ""Address"",value: ""[ADDRESS]""}, { name: ""EMail"",value: """"}]}){ name}    }";
         string commandOrder = @"{        name:""[PRODUCT]"",        menuItemName:""[MENU]"",        quantity:[QUANTITY],        tags: [TAGS],        note: ""[NOTE]"",        price:[PRICE],        portion:[PORTIONS],        states:[ {stateName:""Status"", state:""[SUBMITTED]""}]    }";
         string commandTicket = @"mutation m{addTicket(    ticket:{type:""[TICKET]"",    department:""[DEPARTMENT]"",    user:""[USER]"",    terminal:""[TERMINAL]"",    entities:[{entityType:""[ENTITIES]"",name:""[CUSTOMER]""}],            states:[                {stateName:""Status"",state:""[PAYMENT]""},                {stateName:""Source"",state:""Website""},                {stateName:""Delivery"",state:""[ORDERTYPE]""},                {stateName:""Note"",state:""[NOTE]""}            ],    calculations:[[DELIVERYFEE]{name:""Discount"", amount: [DISCOUNT]},{name:""Tip"", amount: [TIP]},{name:""Service Charge"", amount: [CHARGE]}, ],    orders:[[ORDERS]]}){id}}";
-        private string running_ = Application.StartupPath + "\\running-lock.txt";
+        private string runningLockPath = Application.StartupPath + "\\running-lock.txt";
         private int intMergeDuration = 10;
 
         public FormMain()
