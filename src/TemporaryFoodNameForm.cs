@@ -28,7 +28,7 @@ namespace SambaPOSExt
             }
             dishes.SelectedIndexChanged += (sender, args) => {
                 if (dishes.SelectedIndex < 0) return; string current = Convert.ToString(orderDishes[dishes.SelectedIndex]["name"]);
-                int match = replacement.FindStringExact(current); replacement.SelectedIndex = match; replacement.Focus();
+                replacement.SelectedIndex = replacement.FindStringExact(current); replacement.Focus();
             };
             Panel replacementPanel = new Panel { Dock = DockStyle.Bottom, Height = 78, Padding = new Padding(10, 6, 10, 6) };
             Label label = new Label { Dock = DockStyle.Top, Height = 22, Text = "Exact SambaPOS product name:" };

@@ -288,7 +288,6 @@ public sealed class ThermalReceiptLine
                             document.PrinterSettings.PrinterName = job.PrinterName;
                             if (!document.PrinterSettings.IsValid)
                             {
-                                document.Dispose();
                                 return new WindowsPrintResult
                                 {
                                     Outcome = completed == 0 ? WindowsPrintOutcome.ConfigurationRejected : WindowsPrintOutcome.Uncertain,
